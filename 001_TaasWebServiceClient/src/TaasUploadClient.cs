@@ -36,6 +36,7 @@ namespace TaasWebServiceClient
         /// thread.
         /// </summary>
         private bool executed;          // true: Go()/Stop() can evoke Run()
+        private readonly object runLock = new object();
         private long elapsedTime;       // elepsed time in millisec
 
         private string url;
@@ -430,6 +431,9 @@ namespace TaasWebServiceClient
         /// </summary>
         private void Run()
         {
+            // Stop() starts a Run while the running one may not have seen the stop yet. One Run at a
+            // time, or both send the kill and the older one clears running under a newer one.
+            Monitor.Enter(runLock);
             // prepare for running
             lock (this)
             {
@@ -511,6 +515,8 @@ namespace TaasWebServiceClient
                     running = false;
                 }
             }
+
+            Monitor.Exit(runLock);
         }
 
         private string FormatTime(int sec)
@@ -596,6 +602,12 @@ namespace TaasWebServiceClient
             catch (InvalidOperationException expInv)
             {
                 errorMessage = expInv.Message;
+                return (false);
+            }
+            catch (UploadException exp)
+            {
+                // A refused or failed kill must not end the Run thread with an unhandled exception.
+                errorMessage = exp.Message;
                 return (false);
             }
         }
@@ -836,9 +848,9 @@ namespace TaasWebServiceClient
         {
             string msg = string.Empty;
             int count = 0;
-            // Retries stop as soon as the status leaves running, so pause and stop end the loop
-            // between attempts.
-            while (status == STATUSRUNNING && count < networkRetry)
+            // Retries stop as soon as the status leaves running, so pause ends the loop between
+            // attempts. Stop lets requests go on, or the kill that Run sends when stopping never leaves.
+            while ((status == STATUSRUNNING || status == STATUSSTOP) && count < networkRetry)
             {
                 try
                 {

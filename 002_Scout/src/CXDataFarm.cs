@@ -62,6 +62,7 @@ namespace Scout
 		        CreateAllVMList(xn.UnderlyingObject as XmlNode);
                 Logger.Info(System.Reflection.MethodBase.GetCurrentMethod().Name, "CXDataFarm Middle");
 		        AddSelectedMachines(xn.UnderlyingObject as XmlNode, this, selectedServers);
+                FillCollectionList();
             }
 	        catch( NullReferenceException ex)
 	        {

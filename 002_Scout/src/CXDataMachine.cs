@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
+using System.IO;
 using System.Reflection;
 using System.Xml;
 using System.Xml.XPath;
@@ -194,11 +195,18 @@ namespace Scout
         }
 
         /// <summary>
-        /// Added to store the CdfTraceModules
+        /// Added to store the CdfTraceModules; read by ReadCdfTraceModules when first asked for.
         /// </summary>
         public XPathNavigator CdfTraceModules
         {
-            get { return cdfTraceModules; }
+            get
+            {
+                if (cdfTraceModules == null)
+                {
+                    cdfTraceModules = this.ReadCdfTraceModules();
+                }
+                return cdfTraceModules;
+            }
             set { cdfTraceModules = value; }
         }
 
@@ -209,6 +217,74 @@ namespace Scout
         {
             get { return cdfTraceAllModulesSelected; }
             set { cdfTraceAllModulesSelected = value; }
+        }
+
+        /// <summary>
+        /// GetWin32Function reads the instances of a Win32 class of the machine through WS-Management.
+        /// </summary>
+        /// <param name="wmiClass">The class, e.g. Win32_OperatingSystem</param>
+        /// <param name="machine">The machine</param>
+        /// <returns>A document whose root element holds one element per instance</returns>
+        public XPathNavigator GetWin32Function(string wmiClass, string machine)
+        {
+            Logger.Info(MethodBase.GetCurrentMethod().Name, wmiClass + " on " + machine);
+            WSManAutomation.IWSMan manObj = new WSManAutomation.WSManClass();
+            WSManAutomation.IWSManSession session = (WSManAutomation.IWSManSession)manObj.CreateSession(machine, 0, manObj.CreateConnectionOptions());
+            WSManAutomation.IWSManEnumerator items = (WSManAutomation.IWSManEnumerator)session.Enumerate(
+                "http://schemas.microsoft.com/wbem/wsman/1/wmi/root/cimv2/" + wmiClass, string.Empty, string.Empty, 0);
+            System.Text.StringBuilder sb = new System.Text.StringBuilder("<Items>");
+            while (!items.AtEndOfStream)
+            {
+                sb.Append(items.ReadItem());
+            }
+            sb.Append("</Items>");
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml(sb.ToString());
+            return doc.CreateNavigator();
+        }
+
+        /// <summary>
+        /// The machine's trace settings, the document that CdfSelWindow reads and writes: the
+        /// &lt;machine&gt;_cdf.xml that it saved in StaticTouch.DirTmp, or else one built from the
+        /// Module and Category entries of Settings/ModuleMap.xml, every one selected (Selection
+        /// "Default").
+        /// </summary>
+        /// <returns>The document, at its root</returns>
+        private XPathNavigator ReadCdfTraceModules()
+        {
+            XmlDocument doc = new XmlDocument();
+            string saved = Path.Combine(StaticTouch.DirTmp, this.Text + "_cdf.xml");
+            if (File.Exists(saved))
+            {
+                Logger.Info(MethodBase.GetCurrentMethod().Name, saved);
+                doc.Load(saved);
+                return doc.CreateNavigator();
+            }
+            XmlDocument map = new XmlDocument();
+            map.Load(Path.Combine(StaticTouch.DirSettings, "ModuleMap.xml"));
+            XmlElement root = doc.CreateElement("CDFTraceModules");
+            root.SetAttribute("Selection", "Default");
+            doc.AppendChild(root);
+            XmlElement modules = doc.CreateElement("Modules");
+            root.AppendChild(modules);
+            foreach (XmlElement entry in map.DocumentElement.SelectNodes("Module/*"))
+            {
+                XmlElement module = doc.CreateElement("Module");
+                module.SetAttribute("Name", entry.GetAttribute("Name"));
+                module.SetAttribute("IsSelected", bool.TrueString);
+                module.SetAttribute("GUID", entry.GetAttribute("GUID"));
+                modules.AppendChild(module);
+            }
+            XmlElement categories = doc.CreateElement("Categories");
+            root.AppendChild(categories);
+            foreach (XmlElement entry in map.DocumentElement.SelectNodes("Category/*"))
+            {
+                XmlElement category = doc.CreateElement("Category");
+                category.SetAttribute("Name", entry.GetAttribute("Name"));
+                category.SetAttribute("IsSelected", bool.TrueString);
+                categories.AppendChild(category);
+            }
+            return doc.CreateNavigator();
         }
 
         #endregion
@@ -289,8 +365,7 @@ namespace Scout
         /// <returns></returns>
         public bool GetCdfProviderStatus()
         {
-            // Reads the PSVersion slot, not the CdfProvider slot.
-            var rv = ServerStatus[(int)ServerCheckItem.PSVersion];
+            var rv = ServerStatus[(int)ServerCheckItem.CdfProvider];
             return rv;
         }
 

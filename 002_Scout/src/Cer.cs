@@ -5,7 +5,7 @@ using Obrotro.Console.CommonControls;
 using Obrotro.Console.CommonControls.DialogHost;
 using Obrotro.Console.CommonControls.Services;
 using System.Windows.Threading;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace Scout
 {

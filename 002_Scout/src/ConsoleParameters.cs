@@ -76,6 +76,12 @@ namespace Scout
         }
 
         /// <summary>
+        ///     Gets or sets the user of the key operations.
+        /// </summary>
+        /// <value>The user name.</value>
+        public static string UserName { get; set; }
+
+        /// <summary>
         ///     Gets or sets the key operation.
         /// </summary>
         /// <value>The key operation.</value>
@@ -104,8 +110,7 @@ namespace Scout
         /// <returns>System.String.</returns>
         public static string GetParamValue(string parameter)
         {
-            // Only null is ever returned; the split tokens are checked but never read, so the
-            // result does not depend on the input.
+            // Null when the parameter has no '=' value.
             string retVal = null;
 
             // String.Split never returns null and always yields at least one element, so neither
@@ -122,7 +127,7 @@ namespace Scout
                 return retVal;
             }
 
-            return retVal;
+            return strtokens.Length > 1 ? strtokens[1] : retVal;
         }
 
         /// <summary>
@@ -161,9 +166,9 @@ namespace Scout
                         // Names and values are upper-cased with the invariant culture, so
                         // "/mode=cli" and "/MODE=CLI" match alike.
                         var parameter = args[i].ToUpper(CultureInfo.InvariantCulture);
-                        // The name keeps any leading slash, so "/MODE=CLI" yields "/MODE", not the
-                        // bare "MODE" constant the switch compares against.
-                        var param = parameter.Split('=')[0];
+                        // The leading slash is dropped, so "/MODE=CLI" yields the bare "MODE"
+                        // constant the switch compares against.
+                        var param = parameter.Split('=')[0].TrimStart('/');
                         // An argument with no '=' throws IndexOutOfRangeException here, which the
                         // catch below turns into the help flag.
                         var value = parameter.Split('=')[1];
@@ -215,6 +220,11 @@ namespace Scout
                                     showCliHelp = true;
                                 }
 
+                                break;
+
+                            case STRUSER:
+                                // The user name keeps its case.
+                                UserName = args[i].Split('=')[1];
                                 break;
 
                             case STRUPLOADFILE:

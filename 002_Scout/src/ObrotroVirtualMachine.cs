@@ -211,7 +211,7 @@ namespace Scout
                         // Maps the hive name to its numeric form for the remote registry query.
                         string strHkey = EnumMethods.GethDefKey("HKEY_LOCAL_MACHINE");
 
-                        string strSubKey = @"HKEY_LOCAL_MACHINE\Software\Microsoft\Windows\CurrentVersion";
+                        string strSubKey = @"Software\Microsoft\Windows\CurrentVersion";
 
                         // The last argument "1" is the value-type code that GetAction maps to
                         // GetStringValue.

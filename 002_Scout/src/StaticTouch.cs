@@ -443,8 +443,7 @@ namespace Scout
                 // The machine Scout runs on is skipped, so only remote machines get a code page.
                 if (string.Compare(vm, scoutServer, StringComparison.OrdinalIgnoreCase) != 0)
                 {
-                    string csvFile = Path.Combine(machineLogsDirPath, vm
-                        + "\\Software\\OS\\OS.csv");
+                    string csvFile = Path.Combine(machineLogsDirPath, vm, "Software", "OS", "OS.csv");
 
                     int cp = GetCodePageFromOSCsv(csvFile);
 

@@ -1,4 +1,3 @@
-using Obrotro.ObrotroOnline.QuickSupport.Common;
 using Ionic.Zip;
 using Microsoft.Win32;
 using System;
@@ -243,9 +242,6 @@ namespace Scout
                 case RegistryValueKind.QWord:
                     sval = String.Format(CultureInfo.InvariantCulture, "{0:X16}",
                         ulong.Parse(valstring, CultureInfo.InvariantCulture));
-                    // This line overwrites the hex text above, so a QWORD is written as the
-                    // decimal string returned by the provider.
-                    sval = valstring;
                     break;
                 case RegistryValueKind.String:
                 case RegistryValueKind.ExpandString:

@@ -14,7 +14,7 @@ using System.Windows.Documents;
 using System.Reflection;
 using System.Linq;
 using System.Globalization;
-using Microsoft.Practices.Unity;
+using Unity;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Windows.Controls.Primitives;

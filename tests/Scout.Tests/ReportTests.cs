@@ -1,0 +1,213 @@
+using System;
+using System.Data;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Xml;
+using Ionic.Zip;
+using Xunit;
+
+namespace Scout.Tests
+{
+    /// <summary>
+    /// One package made by the collection job's own code (as /test=collect makes it), unpacked as
+    /// ReportWindow.OpenViewReport unpacks it.
+    /// </summary>
+    public sealed class CollectedPackage
+    {
+        private const string Site = @"{ ""snapins"": [ { ""Name"": ""Obrotro.Broker.Admin.V2"", ""Version"": ""7.0"" } ],
+  ""brokerSite"": { ""Name"": ""ExampleSite"" },
+  ""brokerControllers"": [ { ""DNSName"": ""ddc01.example.test"", ""ControllerVersion"": ""7.15"" } ],
+  ""brokerDesktops"": [ { ""DNSName"": ""vda01.example.test"", ""OSVersion"": ""Windows 10, 64-bit"", ""LastConnectionUser"": ""EXAMPLE\\ann"", ""AgentVersion"": ""7.15"", ""CatalogUid"": 1 } ],
+  ""brokerCatalogs"": [ { ""Uid"": 1, ""SessionSupport"": ""SingleSession"" } ] }";
+
+        public CollectedPackage()
+        {
+            ScoutTestSetup.Start(Site, "XD7");
+            CXDataNode.CollectionList.Clear();
+            CXDataXenDesktop root = ConsoleModeOperations.ConsoleLoadDataNodes();
+            ConsoleModeOperations.UpdateCollectionList(root.GetFarm(), CXDataNode.CollectionList);
+            ConsoleModeOperations.CollectData(root);
+            StaticTouch.GlobalMethods.CreateManifestFile(ConsoleModeOperations.Tv);
+            this.Zip = ConsoleModeOperations.SaveReport(root, true);
+            this.Folder = Path.Combine(StaticTouch.DirViewTmp, Path.GetFileNameWithoutExtension(this.Zip));
+            StaticTouch.GlobalMethods.ShellUnzip(this.Zip, this.Folder);
+        }
+
+        public string Zip { get; private set; }
+
+        public string Folder { get; private set; }
+    }
+
+    public class ReportTests : IClassFixture<CollectedPackage>
+    {
+        private readonly CollectedPackage package;
+
+        public ReportTests(CollectedPackage package)
+        {
+            this.package = package;
+        }
+
+        [Fact]
+        public void CollectedPackageUnzipsIntoAValidPackage()
+        {
+            Assert.True(IsPackage(this.package.Folder));
+            foreach (string line in File.ReadAllLines(Path.Combine(this.package.Folder, "Packinglist.csv")).Skip(1))
+            {
+                Assert.True(File.Exists(Path.Combine(this.package.Folder, line.Split(',')[0])), line);
+            }
+        }
+
+        [Fact]
+        public void CollectedPackageBecomesATreeOfItsCsvTables()
+        {
+            CXDataNode root = StaticTouch.GlobalMethods.EnumCreateTreeNode(this.package.Folder);
+            int listed = File.ReadAllLines(Path.Combine(this.package.Folder, "Packinglist.csv")).Length - 1;
+            Assert.Equal(listed, root.CxdnTable.Rows.Count);
+            DataTable desktops = Find(root, "ExampleSite", "Site Info", "Desktops").CxdnTable;
+            Assert.Equal(1, desktops.Rows.Count);
+            Assert.Equal("Windows 10, 64-bit", desktops.Rows[0]["OSVersion"]);
+            Assert.Equal("EXAMPLE\\ann", desktops.Rows[0]["LastConnectionUser"]);
+            Assert.Equal(1, Find(root, "ExampleSite", "vda01.example.test", "Software", "OS").CxdnTable.Rows.Count);
+
+            // ReportWindow.EnumCreateTreeNode's headers: a folder that DataConfig.Xml names has a
+            // DisplayText that names a string of the resources.
+            XmlDocument config = new XmlDocument();
+            config.Load(Path.Combine(StaticTouch.DirSettings, "DataConfig.Xml"));
+            foreach (string text in new[] { "Site Info", "Desktops", "Software", "OS", "Services" })
+            {
+                string id = config.SelectSingleNode("//p[@Text='" + text + "']").Attributes["DisplayText"].Value;
+                Assert.NotNull(typeof(Properties.Resources).GetProperty(id, BindingFlags.Public | BindingFlags.Static | BindingFlags.NonPublic).GetValue(null, null) as string);
+            }
+        }
+
+        [Fact]
+        public void CollectedPackageGivesEachRemoteMachineItsCodePage()
+        {
+            VDACodePageRetriever retriever = new VDACodePageRetriever(this.package.Folder);
+            int ansi = CultureInfo.CurrentCulture.TextInfo.ANSICodePage;
+            Assert.Equal(ansi, retriever[Path.Combine(this.package.Folder, "ExampleSite", "vda01.example.test", "trace.log")]);
+            Assert.Equal(ansi, retriever["DDC01.example.test/trace.log"]);
+        }
+
+        [Theory]
+        [InlineData("Caption,CodeSet,Locale\r\nWindows,932,0411\r\n", 932)]
+        [InlineData("Caption,Locale\r\nWindows,0411\r\n", 65001)]
+        [InlineData("Caption,CodeSet\r\nWindows,none\r\n", 65001)]
+        [InlineData(null, 65001)]
+        public void CodePageComesFromOsCsvOrIsUtf8(string osCsv, int codePage)
+        {
+            string folder = MakePackage("Site");
+            if (osCsv != null)
+            {
+                Write(folder, "Site/vda02/Software/OS/OS.csv", osCsv);
+            }
+            VDACodePageRetriever retriever = new VDACodePageRetriever(folder);
+            Assert.Equal(codePage, retriever["Site/vda02/trace.log"]);
+            Assert.Equal(0, retriever["Site/scout01/trace.log"]);
+        }
+
+        [Fact]
+        public void SeveralTopFoldersGiveSeveralNodesAndNoCodePages()
+        {
+            string folder = MakePackage("SiteA", "SiteB");
+            Write(folder, "SiteA/vda02/Software/OS/OS.csv", "Caption,CodeSet\r\nA,932\r\n");
+            Write(folder, "SiteB/vda02/Software/OS/OS.csv", "Caption,CodeSet\r\nB,936\r\n");
+            CXDataNode root = StaticTouch.GlobalMethods.EnumCreateTreeNode(folder);
+            Assert.Equal(new[] { "SiteA", "SiteB" }, root.Nodes.Cast<CXDataNode>().Select(n => n.Text).OrderBy(t => t));
+            Assert.Equal("936", Find(root, "SiteB", "vda02", "Software", "OS").CxdnTable.Rows[0]["CodeSet"]);
+            Assert.Equal(0, new VDACodePageRetriever(folder)["SiteA/vda02/trace.log"]);
+        }
+
+        [Fact]
+        public void QuotedFieldsKeepCommasQuotesAndLineBreaks()
+        {
+            string folder = MakePackage("Site");
+            Write(folder, "Site/Notes/Notes.csv", "Name,Note\r\n\"a, b\",\"say \"\"hi\"\"\r\nbye\"\r\n\r\nc,\r\n");
+            DataTable table = Find(StaticTouch.GlobalMethods.EnumCreateTreeNode(folder), "Site", "Notes").CxdnTable;
+            Assert.Equal(2, table.Rows.Count);
+            Assert.Equal("a, b", table.Rows[0]["Name"]);
+            Assert.Equal("say \"hi\"\r\nbye", table.Rows[0]["Note"]);
+            Assert.Equal(string.Empty, table.Rows[1]["Note"]);
+        }
+
+        [Fact]
+        public void ZipThatIsNoPackageIsRejected()
+        {
+            string zipFile = Path.Combine(NewFolder(), "other.zip");
+            using (ZipFile zip = new ZipFile())
+            {
+                zip.AddEntry("notes.txt", "not a report");
+                zip.AddEntry("Data/Data.csv", "A,B\r\n1,2\r\n");
+                zip.Save(zipFile);
+            }
+            string folder = NewFolder();
+            StaticTouch.GlobalMethods.ShellUnzip(zipFile, folder);
+            Assert.True(File.Exists(Path.Combine(folder, "Data", "Data.csv")));
+            Assert.False(IsPackage(folder));
+        }
+
+        [Fact]
+        public void PackageWithoutManifestIsRejected()
+        {
+            string zipFile = Path.Combine(NewFolder(), "nomanifest.zip");
+            using (ZipFile zip = ZipFile.Read(this.package.Zip))
+            {
+                zip.RemoveEntry("Manifest.xml");
+                zip.Save(zipFile);
+            }
+            string folder = NewFolder();
+            StaticTouch.GlobalMethods.ShellUnzip(zipFile, folder);
+            Assert.False(IsPackage(folder));
+            Assert.Throws<FileNotFoundException>(() => new VDACodePageRetriever(folder));
+        }
+
+        /// <summary>
+        /// The rule of ReportWindow.IsPackageValid (a WPF window, which Mono cannot make): the
+        /// three files lie at the top of the unpacked folder.
+        /// </summary>
+        private static bool IsPackage(string folder)
+        {
+            return new[] { "Manifest.xml", "Packinglist.csv", "Scout.log" }.All(f => File.Exists(Path.Combine(folder, f)));
+        }
+
+        private static CXDataNode Find(CXDataNode node, params string[] texts)
+        {
+            foreach (string text in texts)
+            {
+                node = node.Nodes.Cast<CXDataNode>().Single(n => n.Text == text);
+            }
+            return node;
+        }
+
+        /// <summary>
+        /// An unpacked package of the Scout host scout01 and the machine vda02, with the given top
+        /// folders.
+        /// </summary>
+        private static string MakePackage(params string[] topFolders)
+        {
+            string folder = NewFolder();
+            Write(folder, "Manifest.xml", "<Manifest><ScoutServer>scout01</ScoutServer><Computer Name=\"scout01\" /><Computer Name=\"vda02\" /></Manifest>");
+            foreach (string top in topFolders)
+            {
+                Directory.CreateDirectory(Path.Combine(folder, top));
+            }
+            return folder;
+        }
+
+        private static string NewFolder()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "scoutplus-report-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        private static void Write(string folder, string file, string text)
+        {
+            string path = Path.Combine(new[] { folder }.Concat(file.Split('/')).ToArray());
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, text);
+        }
+    }
+}

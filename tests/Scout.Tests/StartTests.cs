@@ -1,0 +1,112 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+namespace Scout.Tests
+{
+    /// <summary>
+    /// The start of ScoutPlus: CLI arguments, settings, log, run type and the PowerShell host.
+    /// </summary>
+    public class StartTests
+    {
+        private const string Xd7Site = "{ \"snapins\": [ { \"Name\": \"Obrotro.Broker.Admin.V2\", \"Version\": \"7.0\" } ], \"brokerSite\": { \"Name\": \"SiteOne\" } }";
+
+        [Theory]
+        [InlineData("/MODE=cli", "/user=Alice", "/key=get", "/test=upload", "/uploadfile=a.Zip")]
+        [InlineData("/mode=CLI", "/User=Alice", "/KEY=GET", "/Test=Upload", "/UploadFile=a.Zip")]
+        public void ArgumentsInAnyCaseReachCliMode(string mode, string user, string key, string test, string file)
+        {
+            StaticTouch.ManualMode = true;
+
+            ConsoleParameters.ArgumentParser(new[] { "ScoutPlus.exe", mode, user, key, test, file, "/producttype=xd5" });
+
+            Assert.False(StaticTouch.ManualMode);
+            Assert.Equal("Alice", ConsoleParameters.UserName);
+            Assert.Equal(ConsoleParameters.STRKEYGET, ConsoleParameters.KeyOperation);
+            Assert.Equal(ConsoleParameters.STRTESTUPLOAD, ConsoleParameters.TestOperation);
+            Assert.Equal("a.Zip", ConsoleParameters.UploadFileName);
+            Assert.Equal(RunType.XD5, StaticTouch.Runtype);
+            Assert.True(StaticTouch.SkipProductCheck);
+            Assert.Equal("Zip", ConsoleParameters.GetParamValue("a=Zip"));
+            Assert.Null(ConsoleParameters.GetParamValue("noValue"));
+        }
+
+        [Theory]
+        [InlineData("/nonsense")]
+        [InlineData("/mode=other")]
+        [InlineData("/?")]
+        public void HelpIsShownForABadArgumentAndEndsTheProgram(string argument)
+        {
+            ProcessStartInfo psi = new ProcessStartInfo("mono", "ScoutPlus.exe " + argument);
+            psi.UseShellExecute = false;
+            psi.WorkingDirectory = Path.GetDirectoryName(typeof(StaticTouch).Assembly.Location);
+            psi.RedirectStandardOutput = true;
+            using (Process process = Process.Start(psi))
+            {
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+
+                Assert.Contains("/key=create", output);
+                Assert.Equal(0, process.ExitCode);
+            }
+        }
+
+        [Fact]
+        public void SettingsAreReadFromTheOptionsFileAndWrittenBack()
+        {
+            ScoutTestSetup.Start(null, "Local");
+            string options = Path.Combine(StaticTouch.DirSettings, GlobalTouch.OptionFileName);
+            File.WriteAllText(options, "<ScoutOptions><MaxVda>3</MaxVda><ProxyType>UserSetting</ProxyType><ProxyServer>http://proxy.test:81/</ProxyServer></ScoutOptions>");
+
+            StaticTouch.GlobalMethods = new GlobalTouch();
+            Assert.Equal(3, StaticTouch.GlobalMethods.GConfig.MaxVda);
+            Assert.Equal(ProxyType.UserSetting, StaticTouch.GlobalMethods.GConfig.ProxyType);
+            Assert.Equal(StaticTouch.DirReport, StaticTouch.GlobalMethods.GConfig.StrSavePath);
+            StaticTouch.GlobalMethods.GConfig.NoShowUploadWarning = true;
+            StaticTouch.GlobalMethods.SaveOptionXml();
+
+            ScoutSetting read = new ScoutSetting();
+            read.Load(options);
+            Assert.True(read.NoShowUploadWarning);
+            Assert.Equal(81, read.ProxyServer.Port);
+            Assert.Equal(3, read.MaxVda);
+        }
+
+        [Fact]
+        public void TheLogIsWrittenToScoutLog()
+        {
+            ScoutTestSetup.Start(null, "Local");
+
+            Logger.Verbose("TheLogIsWrittenToScoutLog", "a line of the test");
+
+            using (StreamReader sr = new StreamReader(new FileStream(Path.Combine(StaticTouch.DirLog, "Scout.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            {
+                Assert.Contains("TheLogIsWrittenToScoutLog: a line of the test", sr.ReadToEnd());
+            }
+        }
+
+        [Theory]
+        [InlineData("{ \"snapins\": [ { \"Name\": \"Obrotro.Broker.Admin.V2\", \"Version\": \"7.0\" } ] }", RunType.XD7)]
+        [InlineData("{ \"snapins\": [ { \"Name\": \"Obrotro.XenApp.Commands\", \"Version\": \"6.0\" } ] }", RunType.XA60)]
+        [InlineData("{ \"snapins\": [ { \"Name\": \"Obrotro.XenApp.Commands\", \"Version\": \"6.5\" } ] }", RunType.XA65)]
+        [InlineData(null, RunType.Local)]
+        public void TheRunTypeComesFromTheSnapins(string site, RunType expected)
+        {
+            ScoutTestSetup.Start(site, null);
+
+            Assert.Equal(expected, StaticTouch.Runtype);
+        }
+
+        [Fact]
+        public void ScriptsRunThroughThePowerShellHost()
+        {
+            ScoutTestSetup.Start(Xd7Site, null);
+
+            Assert.Contains("SiteOne", StaticTouch.GlobalMethods.RunScript("Get-BrokerSite | select-object name | ft -hide"));
+            Assert.Contains("SiteOne", StaticTouch.GlobalMethods.RunScriptAsync("(Get-BrokerSite).Name"));
+            Assert.Equal(string.Empty, StaticTouch.GlobalMethods.RunScript("Get-BrokerSite | export-clixml \"" + Path.Combine(StaticTouch.DirTmp, "site.xml") + "\""));
+            Assert.Null(StaticTouch.GlobalMethods.RunScript("Get-NoSuchThing"));
+        }
+    }
+}
