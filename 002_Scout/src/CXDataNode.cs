@@ -23,6 +23,16 @@ namespace Scout
     {
         private static List<string> collectionList = new List<string>();
 
+        /// <summary>
+        /// File name of Windows' trace tool in StaticTouch.DirUtil, which Record runs
+        /// </summary>
+        public const string TraceToolName = "tracelog.exe";
+
+        /// <summary>
+        /// Name of the trace session that Record starts and stops on a machine
+        /// </summary>
+        public const string CdfSessionName = "ScoutPlusCdf";
+
         private CXAccess cxaccessInfo = new CXAccess();
 
         /// <summary>
@@ -181,12 +191,76 @@ namespace Scout
         }
 
         /// <summary>
-        /// Starts or stops the CDF trace of a stoppable item.
+        /// Starts (ScoutStateTraceStart) or stops (ScoutStateTraceStop) the CDF trace of a stoppable
+        /// item on its machine with Windows' trace tool (TraceToolName in StaticTouch.DirUtil, through
+        /// PAExec for a remote machine). The start writes the control file CtlFileSelected, one
+        /// "&lt;guid&gt; &lt;name&gt;" line per selected module of the machine's CdfTraceModules, into
+        /// the item's folder and traces with GConfig's CDF mode and size; after the stop the trace
+        /// file is in the item's folder (VM.EtlExist). Other states do nothing.
         /// </summary>
         /// <param name="state">The ScoutStateType that starts or stops it</param>
         public void Record(object state)
         {
-            throw new NotImplementedException("issue 9");
+            ScoutStateType recordState = (ScoutStateType)state;
+            if (recordState != ScoutStateType.ScoutStateTraceStart && recordState != ScoutStateType.ScoutStateTraceStop)
+            {
+                return;
+            }
+            CXDataMachine cdm = this.Machine;
+            string folder = this.GetDataFolder();
+            // A remote machine traces into its own temp folder, reached from here through its share.
+            string share = Path.Combine(@"\\" + cdm.Text, "c$", "Windows", "Temp");
+            string remoteFolder = @"c:\Windows\Temp\";
+            Logger.Info(MethodBase.GetCurrentMethod().Name, recordState + " " + folder);
+            try
+            {
+                Directory.CreateDirectory(folder);
+                string args = "-stop " + CdfSessionName;
+                if (recordState == ScoutStateType.ScoutStateTraceStart)
+                {
+                    cdm.CtlFileSelected = Path.Combine(folder, cdm.Text + ".ctl");
+                    WriteControlFile(cdm);
+                    string ctl = cdm.CtlFileSelected;
+                    string trace = Path.Combine(folder, cdm.Text);
+                    if (!cdm.VM.IsLocal)
+                    {
+                        File.Copy(ctl, Path.Combine(share, cdm.Text + ".ctl"), true);
+                        ctl = remoteFolder + cdm.Text + ".ctl";
+                        trace = remoteFolder + cdm.Text;
+                    }
+                    args = string.Format(CultureInfo.InvariantCulture, "-start {0} -guid \"{1}\" {2}", CdfSessionName, ctl, GetCdfModeArguments(trace));
+                }
+                string tool = Path.Combine(StaticTouch.DirUtil, TraceToolName);
+                string result = cdm.VM.IsLocal
+                    ? StaticTouch.GlobalMethods.ProcessCli(tool, args, null, null, true)
+                    : StaticTouch.GlobalMethods.ProcessCli(Path.Combine(StaticTouch.DirUtil, "PAExec.exe"),
+                        string.Format(CultureInfo.InvariantCulture, @"\\{0} -s -c -f ""{1}"" {2}", cdm.Text, tool, args), null, null, true);
+                Logger.Info(MethodBase.GetCurrentMethod().Name, result ?? "The trace tool did not start");
+                if (recordState == ScoutStateType.ScoutStateTraceStop)
+                {
+                    if (!cdm.VM.IsLocal)
+                    {
+                        foreach (string etl in Directory.GetFiles(share, cdm.Text + "*.etl"))
+                        {
+                            File.Copy(etl, Path.Combine(folder, Path.GetFileName(etl)), true);
+                            File.Delete(etl);
+                        }
+                    }
+                    cdm.VM.EtlExist = Directory.GetFiles(folder, "*.etl").Length > 0;
+                }
+            }
+            catch (IOException e)
+            {
+                Logger.Info(MethodBase.GetCurrentMethod().Name, this.Text + " Exception: " + e.Message);
+            }
+            catch (UnauthorizedAccessException e)
+            {
+                Logger.Info(MethodBase.GetCurrentMethod().Name, this.Text + " Exception: " + e.Message);
+            }
+            catch (XmlException e)
+            {
+                Logger.Info(MethodBase.GetCurrentMethod().Name, this.Text + " Exception: " + e.Message);
+            }
         }
 
         /// <summary>
@@ -202,6 +276,49 @@ namespace Scout
                 folder = Path.Combine(folder, part);
             }
             return folder;
+        }
+
+        /// <summary>
+        /// Writes the machine's control file CtlFileSelected: one "&lt;guid&gt; &lt;name&gt;" line per
+        /// module whose IsSelected is "True" in any case, the lines that CdfSelWindow.ReadModuleList
+        /// reads.
+        /// </summary>
+        private static void WriteControlFile(CXDataMachine cdm)
+        {
+            using (StreamWriter sw = new StreamWriter(cdm.CtlFileSelected, false))
+            {
+                XPathNodeIterator modules = cdm.CdfTraceModules.Select("CDFTraceModules/Modules/Module");
+                while (modules.MoveNext())
+                {
+                    if (modules.Current.GetAttribute("IsSelected", string.Empty).ToUpper(CultureInfo.InvariantCulture) == "TRUE")
+                    {
+                        sw.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0} {1}",
+                            modules.Current.GetAttribute("GUID", string.Empty), modules.Current.GetAttribute("Name", string.Empty)));
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// The trace tool's file and mode switches for GConfig's CdfMode and CdfLogSize (MB):
+        /// Circular (also any other value), Sequential, Multiple (a new numbered file at each size)
+        /// or Append (sequential, added to an earlier trace file).
+        /// </summary>
+        /// <param name="trace">The trace file without its extension</param>
+        private static string GetCdfModeArguments(string trace)
+        {
+            string size = StaticTouch.GlobalMethods.GConfig.CdfLogSize.ToString(CultureInfo.InvariantCulture);
+            switch (StaticTouch.GlobalMethods.GConfig.CdfMode.Trim())
+            {
+                case "Sequential":
+                    return "-f \"" + trace + ".etl\" -seq " + size;
+                case "Multiple":
+                    return "-f \"" + trace + "_%d.etl\" -newfile " + size;
+                case "Append":
+                    return "-f \"" + trace + ".etl\" -seq " + size + " -append";
+                default:
+                    return "-f \"" + trace + ".etl\" -cir " + size;
+            }
         }
 
         private void CollectFailed(DataCollectSummary summary, Exception e)

@@ -261,6 +261,15 @@ namespace Scout
         /// <param name="e">event argument</param>
         private void OnRestoreClick(object sender, RoutedEventArgs e)
         {
+            // The defaults are those a new ScoutSetting starts with. DisplaySettings shows them
+            // while they stand in for the stored settings; GConfig changes only when OK saves the
+            // controls. A new ScoutSetting has no proxy server, so its boxes are emptied first.
+            ScoutSetting stored = this.cxs;
+            this.cxs = new ScoutSetting();
+            this.tbProxyAddress.Text = string.Empty;
+            this.tbProxyPort.Text = string.Empty;
+            this.DisplaySettings();
+            this.cxs = stored;
         }
 
         /// <summary>

@@ -120,7 +120,7 @@ namespace Scout
             return true;
         }
 
-        private static Dictionary<string, object> ReadJson(string json)
+        internal static Dictionary<string, object> ReadJson(string json)
         {
             return new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Dictionary<string, object>>(json);
         }

@@ -363,16 +363,24 @@ namespace Scout
         }
 
         /// <summary>
-        /// Unpacks a zip into a folder.
+        /// Unpacks a zip into a folder; a file that is not a zip leaves the folder as it is.
         /// </summary>
         /// <param name="zipFile">The zip</param>
         /// <param name="folder">The folder</param>
         public void ShellUnzip(string zipFile, string folder)
         {
             Logger.Info(MethodBase.GetCurrentMethod().Name, zipFile + " -> " + folder);
-            using (ZipFile zip = ZipFile.Read(zipFile))
+            try
             {
-                zip.ExtractAll(folder, ExtractExistingFileAction.OverwriteSilently);
+                using (ZipFile zip = ZipFile.Read(zipFile))
+                {
+                    zip.ExtractAll(folder, ExtractExistingFileAction.OverwriteSilently);
+                }
+            }
+            catch (ZipException e)
+            {
+                // What is not a zip unpacks to nothing, which the package check then rejects.
+                Logger.Info(MethodBase.GetCurrentMethod().Name, "Exception: " + e.Message);
             }
         }
 

@@ -27,10 +27,27 @@ namespace Scout
 
             if (StaticTouch.ManualMode)
             {
-                ssi.LibUI();
+                RunWindow(ssi);
                 return 0;
             }
             return ConsoleModeOperations.RunCli(ssi) ? 0 : 1;
+        }
+
+        /// <summary>
+        /// Runs the WPF application: ScoutPlus.xaml is loaded once into StaticTouch.ResDict (which
+        /// GlobalTouch.GetBackgroundBrush reads) and merged into the application's resources, then
+        /// ScoutServiceInterface.LibUI shows ScoutMainWindow until it is closed. A method of its own,
+        /// so that Main runs where WPF is missing as long as the window is not asked for.
+        /// </summary>
+        /// <param name="ssi">The service interface</param>
+        private static void RunWindow(ScoutServiceInterface ssi)
+        {
+            Logger.Info(MethodBase.GetCurrentMethod().Name, "Enter");
+            System.Windows.Application app = new System.Windows.Application();
+            StaticTouch.ResDict = (System.Windows.ResourceDictionary)System.Windows.Application.LoadComponent(new Uri("ScoutPlus.xaml", UriKind.Relative));
+            app.Resources.MergedDictionaries.Add(StaticTouch.ResDict);
+            ssi.LibUI();
+            Logger.Info(MethodBase.GetCurrentMethod().Name, "Exit");
         }
     }
 }

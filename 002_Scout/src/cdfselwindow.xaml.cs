@@ -198,7 +198,7 @@ namespace Scout
 
         public void DisplayModuleList(string ctlfile)
         {
-            ReadModuleList(cdm.CdfTraceModules);
+            ReadModuleList(ctlfile);
             this.ModList.DataContext = this;
         }
         /// <summary>

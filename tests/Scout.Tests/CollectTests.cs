@@ -36,11 +36,15 @@ namespace Scout.Tests
         internal static string CollectPackage(List<string> collectionList)
         {
             ScoutTestSetup.Start(Site, "XD7");
-            CXDataXenDesktop root = ConsoleModeOperations.ConsoleLoadDataNodes();
-            ConsoleModeOperations.UpdateCollectionList(root.GetFarm(), collectionList);
-            ConsoleModeOperations.CollectData(root);
-            StaticTouch.GlobalMethods.CreateManifestFile(ConsoleModeOperations.Tv);
-            return ConsoleModeOperations.SaveReport(root, true);
+            CXDataNode.CollectionList.Clear();
+            CXDataNode.CollectionList.AddRange(collectionList);
+            ConsoleParameters.KeyOperation = null;
+            ConsoleParameters.TestOperation = ConsoleParameters.STRTESTCOLLECT;
+            StringWriter output = new StringWriter();
+            Console.SetOut(output);
+            Assert.True(ConsoleModeOperations.RunCli(new ScoutServiceInterface()));
+            CXDataNode.CollectionList.Clear();
+            return output.ToString().Trim();
         }
 
         [Fact]
@@ -61,6 +65,17 @@ namespace Scout.Tests
                 Assert.Contains("CodeSet", new StreamReader(package["SiteOne/vda1.site.test/Software/OS/OS.csv"].OpenReader()).ReadToEnd());
                 Assert.NotNull(package["SiteOne/srv1.site.test/Software/Registry/Registry.csv"]);
             }
+        }
+
+        [Fact]
+        public void TheServiceInterfaceCollectsWithoutUpload()
+        {
+            ScoutTestSetup.Start(Site, "XD7");
+
+            string zip = new ScoutServiceInterface().LibCollect(false, true);
+
+            Assert.True(File.Exists(zip));
+            Assert.StartsWith(StaticTouch.GlobalMethods.GConfig.StrSavePath, zip);
         }
 
         [Fact]

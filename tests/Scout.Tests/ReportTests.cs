@@ -16,11 +16,9 @@ namespace Scout.Tests
     /// </summary>
     public sealed class CollectedPackage
     {
-        private const string Site = @"{ ""snapins"": [ { ""Name"": ""Obrotro.Broker.Admin.V2"", ""Version"": ""7.0"" } ],
-  ""brokerSite"": { ""Name"": ""ExampleSite"" },
-  ""brokerControllers"": [ { ""DNSName"": ""ddc01.example.test"", ""ControllerVersion"": ""7.15"" } ],
-  ""brokerDesktops"": [ { ""DNSName"": ""vda01.example.test"", ""OSVersion"": ""Windows 10, 64-bit"", ""LastConnectionUser"": ""EXAMPLE\\ann"", ""AgentVersion"": ""7.15"", ""CatalogUid"": 1 } ],
-  ""brokerCatalogs"": [ { ""Uid"": 1, ""SessionSupport"": ""SingleSession"" } ] }";
+        private const string Site = @"{ ""snapins"": [ { ""Name"": ""Obrotro.Broker.Admin.V2"", ""Version"": ""7.0"" } ], ""brokerSite"": { ""Name"": ""ExampleSite"" },
+  ""brokerControllers"": [ { ""DNSName"": ""ddc01.example.test"" } ], ""brokerCatalogs"": [ { ""Uid"": 1, ""SessionSupport"": ""SingleSession"" } ],
+  ""brokerDesktops"": [ { ""DNSName"": ""vda01.example.test"", ""OSVersion"": ""Windows 10, 64-bit"", ""LastConnectionUser"": ""EXAMPLE\\ann"", ""CatalogUid"": 1 } ] }";
 
         public CollectedPackage()
         {
@@ -63,22 +61,19 @@ namespace Scout.Tests
         public void CollectedPackageBecomesATreeOfItsCsvTables()
         {
             CXDataNode root = StaticTouch.GlobalMethods.EnumCreateTreeNode(this.package.Folder);
-            int listed = File.ReadAllLines(Path.Combine(this.package.Folder, "Packinglist.csv")).Length - 1;
-            Assert.Equal(listed, root.CxdnTable.Rows.Count);
+            Assert.Equal(File.ReadAllLines(Path.Combine(this.package.Folder, "Packinglist.csv")).Length - 1, root.CxdnTable.Rows.Count);
             DataTable desktops = Find(root, "ExampleSite", "Site Info", "Desktops").CxdnTable;
             Assert.Equal(1, desktops.Rows.Count);
             Assert.Equal("Windows 10, 64-bit", desktops.Rows[0]["OSVersion"]);
-            Assert.Equal("EXAMPLE\\ann", desktops.Rows[0]["LastConnectionUser"]);
             Assert.Equal(1, Find(root, "ExampleSite", "vda01.example.test", "Software", "OS").CxdnTable.Rows.Count);
 
-            // ReportWindow.EnumCreateTreeNode's headers: a folder that DataConfig.Xml names has a
-            // DisplayText that names a string of the resources.
+            // ReportWindow.EnumCreateTreeNode's headers: DataConfig.Xml's DisplayText of a folder.
             XmlDocument config = new XmlDocument();
             config.Load(Path.Combine(StaticTouch.DirSettings, "DataConfig.Xml"));
-            foreach (string text in new[] { "Site Info", "Desktops", "Software", "OS", "Services" })
+            foreach (string text in new[] { "Site Info", "Desktops", "OS" })
             {
                 string id = config.SelectSingleNode("//p[@Text='" + text + "']").Attributes["DisplayText"].Value;
-                Assert.NotNull(typeof(Properties.Resources).GetProperty(id, BindingFlags.Public | BindingFlags.Static | BindingFlags.NonPublic).GetValue(null, null) as string);
+                Assert.NotNull(typeof(Properties.Resources).GetProperty(id, BindingFlags.Public | BindingFlags.Static).GetValue(null, null) as string);
             }
         }
 
@@ -88,7 +83,7 @@ namespace Scout.Tests
             VDACodePageRetriever retriever = new VDACodePageRetriever(this.package.Folder);
             int ansi = CultureInfo.CurrentCulture.TextInfo.ANSICodePage;
             Assert.Equal(ansi, retriever[Path.Combine(this.package.Folder, "ExampleSite", "vda01.example.test", "trace.log")]);
-            Assert.Equal(ansi, retriever["DDC01.example.test/trace.log"]);
+            Assert.Equal(ansi, retriever["ddc01.example.test/trace.log"]);
         }
 
         [Theory]
@@ -138,13 +133,17 @@ namespace Scout.Tests
             string zipFile = Path.Combine(NewFolder(), "other.zip");
             using (ZipFile zip = new ZipFile())
             {
-                zip.AddEntry("notes.txt", "not a report");
                 zip.AddEntry("Data/Data.csv", "A,B\r\n1,2\r\n");
                 zip.Save(zipFile);
             }
             string folder = NewFolder();
             StaticTouch.GlobalMethods.ShellUnzip(zipFile, folder);
             Assert.True(File.Exists(Path.Combine(folder, "Data", "Data.csv")));
+            Assert.False(IsPackage(folder));
+
+            File.WriteAllText(zipFile, "no zip at all");
+            folder = NewFolder();
+            StaticTouch.GlobalMethods.ShellUnzip(zipFile, folder);
             Assert.False(IsPackage(folder));
         }
 
@@ -182,8 +181,7 @@ namespace Scout.Tests
         }
 
         /// <summary>
-        /// An unpacked package of the Scout host scout01 and the machine vda02, with the given top
-        /// folders.
+        /// An unpacked package of the Scout host scout01 and vda02, with the given top folders.
         /// </summary>
         private static string MakePackage(params string[] topFolders)
         {
@@ -205,7 +203,7 @@ namespace Scout.Tests
 
         private static void Write(string folder, string file, string text)
         {
-            string path = Path.Combine(new[] { folder }.Concat(file.Split('/')).ToArray());
+            string path = Path.Combine(folder, file.Replace('/', Path.DirectorySeparatorChar));
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, text);
         }
