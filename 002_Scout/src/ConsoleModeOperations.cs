@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
@@ -43,11 +44,7 @@ namespace Scout
             switch (ConsoleParameters.TestOperation)
             {
                 case ConsoleParameters.STRTESTCOLLECT:
-                    CXDataXenDesktop root = ConsoleLoadDataNodes();
-                    UpdateCollectionList(root.GetFarm(), CXDataNode.CollectionList);
-                    CollectData(root);
-                    StaticTouch.GlobalMethods.CreateManifestFile(Tv);
-                    result = SaveReport(root, true);
+                    result = CollectReport(ConsoleLoadDataNodes(), null);
                     break;
                 case ConsoleParameters.STRTESTUPLOAD:
                     result = Upload(ConsoleParameters.UploadFileName);
@@ -93,15 +90,14 @@ namespace Scout
                 return false;
             }
 
-            taasUser.GetLegalAgreed("json", out msg);
-            Dictionary<string, object> agreement = ReadJson(msg);
-            if ((string)agreement["agreed"] != "yes")
+            int version;
+            if (!IsLegalAgreed(taasUser, out version))
             {
                 taasUser.GetLegalTerm("text", out msg);
                 Console.WriteLine(msg);
                 Console.Write("Do you agree to these terms? (yes/no): ");
                 bool agreed = string.Equals((Console.ReadLine() ?? string.Empty).Trim(), "yes", StringComparison.OrdinalIgnoreCase);
-                taasUser.SetLegalAgreed(agreed, (int)agreement["version"], "json", out msg);
+                taasUser.SetLegalAgreed(agreed, version, "json", out msg);
                 if (!agreed)
                 {
                     Console.WriteLine("The terms were not agreed: no key was created.");
@@ -120,9 +116,48 @@ namespace Scout
             return true;
         }
 
-        internal static Dictionary<string, object> ReadJson(string json)
+        private static Dictionary<string, object> ReadJson(string json)
         {
             return new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Dictionary<string, object>>(json);
+        }
+
+        /// <summary>
+        /// Whether the user agreed to the current upload terms, from the answer
+        /// { "result": "Ok", "version": 1, "agreed": "yes"|"no" }.
+        /// </summary>
+        /// <param name="user">The signed-in user</param>
+        /// <param name="version">The version of the current terms</param>
+        /// <returns>true when agreed</returns>
+        public static bool IsLegalAgreed(TaasUserInfo user, out int version)
+        {
+            string msg;
+            user.GetLegalAgreed("json", out msg);
+            Dictionary<string, object> agreement = ReadJson(msg);
+            version = (int)agreement["version"];
+            Logger.Info(MethodBase.GetCurrentMethod().Name, string.Format(CultureInfo.InvariantCulture, "version {0} agreed {1}", version, agreement["agreed"]));
+            return (string)agreement["agreed"] == "yes";
+        }
+
+        /// <summary>
+        /// Collects the tree into a report package (/test=collect and the window's Collect) while each
+        /// item reports the DataPath of its DataCollectSummary to the worker as it starts.
+        /// </summary>
+        /// <param name="root">The root of the tree of ConsoleModeOperations.ConsoleLoadDataNodes</param>
+        /// <param name="worker">The busy worker that the progress goes to; null for none</param>
+        /// <returns>Path of the saved report package</returns>
+        public static string CollectReport(CXDataXenDesktop root, BackgroundWorker worker)
+        {
+            Logger.Info(MethodBase.GetCurrentMethod().Name, "Enter");
+            foreach (CXDataNode node in UiOperations.GetNodes(root))
+            {
+                node.BKWorker = worker;
+            }
+            UpdateCollectionList(root.GetFarm(), CXDataNode.CollectionList);
+            CollectData(root);
+            StaticTouch.GlobalMethods.CreateManifestFile(Tv);
+            string zipFile = SaveReport(root, true);
+            Logger.Info(MethodBase.GetCurrentMethod().Name, "Exit " + zipFile);
+            return zipFile;
         }
 
         /// <summary>

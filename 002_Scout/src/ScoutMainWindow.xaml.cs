@@ -137,7 +137,7 @@ namespace Scout
 
         private void CollectWorker_DoWork(object sender, DoWorkEventArgs e)
         {
-            e.Result = UiOperations.CollectReport(this.root, (BackgroundWorker)sender);
+            e.Result = ConsoleModeOperations.CollectReport(this.root, (BackgroundWorker)sender);
         }
 
         private void CollectWorker_ProgressChanged(object sender, ProgressChangedEventArgs e)
@@ -197,7 +197,7 @@ namespace Scout
                 TaasUserInfo user = UiOperations.SignIn(signIn.TaasInfo);
 
                 int version;
-                if (!UiOperations.IsLegalAgreed(user, out version))
+                if (!ConsoleModeOperations.IsLegalAgreed(user, out version))
                 {
                     UploadLegalPage legalPage = new UploadLegalPage(UiOperations.GetLegalHtml(user));
                     legalPage.Owner = this;

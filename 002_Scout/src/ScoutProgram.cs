@@ -25,12 +25,19 @@ namespace Scout
             GlobalTouch.GetProductRunType();
             Logger.Info(MethodBase.GetCurrentMethod().Name, "ManualMode = " + StaticTouch.ManualMode);
 
+            bool done = true;
             if (StaticTouch.ManualMode)
             {
                 RunWindow(ssi);
-                return 0;
             }
-            return ConsoleModeOperations.RunCli(ssi) ? 0 : 1;
+            else
+            {
+                done = ConsoleModeOperations.RunCli(ssi);
+            }
+
+            // The options are written back for the next start.
+            StaticTouch.GlobalMethods.SaveOptionXml();
+            return done ? 0 : 1;
         }
 
         /// <summary>

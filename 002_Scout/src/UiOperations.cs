@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using System.ComponentModel;
-using System.Globalization;
 using System.Reflection;
 using System.Windows.Forms;
 using TaasWebServiceClient;
@@ -8,34 +6,12 @@ using TaasWebServiceClient;
 namespace Scout
 {
     /// <summary>
-    /// The steps of the main window that need no window: its collection, its sign-in, legal
-    /// agreement and upload, and the machine of the collection tree. ScoutMainWindow calls them;
+    /// The steps of the main window that need no window: its collection summaries, its sign-in,
+    /// legal terms and upload, and the machine of the collection tree. ScoutMainWindow calls them;
     /// they hold no WPF type, so that they also run where WPF is missing.
     /// </summary>
     public static class UiOperations
     {
-        /// <summary>
-        /// Collects the tree as /test=collect does (ConsoleModeOperations) while each item reports
-        /// the DataPath of its DataCollectSummary to the worker as it starts.
-        /// </summary>
-        /// <param name="root">The root of the tree of ConsoleModeOperations.ConsoleLoadDataNodes</param>
-        /// <param name="worker">The busy worker that the progress goes to; it reports progress</param>
-        /// <returns>Path of the saved report package</returns>
-        public static string CollectReport(CXDataXenDesktop root, BackgroundWorker worker)
-        {
-            Logger.Info(MethodBase.GetCurrentMethod().Name, "Enter");
-            foreach (CXDataNode node in GetNodes(root))
-            {
-                node.BKWorker = worker;
-            }
-            ConsoleModeOperations.UpdateCollectionList(root.GetFarm(), CXDataNode.CollectionList);
-            ConsoleModeOperations.CollectData(root);
-            StaticTouch.GlobalMethods.CreateManifestFile(ConsoleModeOperations.Tv);
-            string zipFile = ConsoleModeOperations.SaveReport(root, true);
-            Logger.Info(MethodBase.GetCurrentMethod().Name, "Exit " + zipFile);
-            return zipFile;
-        }
-
         /// <summary>
         /// The DataCollectSummary of every item of the tree that was collected, depth first.
         /// </summary>
@@ -89,23 +65,6 @@ namespace Scout
         }
 
         /// <summary>
-        /// Whether the user agreed to the current upload terms, from the answer
-        /// { "result": "Ok", "version": 1, "agreed": "yes"|"no" }.
-        /// </summary>
-        /// <param name="user">The signed-in user</param>
-        /// <param name="version">The version of the current terms</param>
-        /// <returns>true when agreed</returns>
-        public static bool IsLegalAgreed(TaasUserInfo user, out int version)
-        {
-            string msg;
-            user.GetLegalAgreed("json", out msg);
-            Dictionary<string, object> agreement = ConsoleModeOperations.ReadJson(msg);
-            version = (int)agreement["version"];
-            Logger.Info(MethodBase.GetCurrentMethod().Name, string.Format(CultureInfo.InvariantCulture, "version {0} agreed {1}", version, agreement["agreed"]));
-            return (string)agreement["agreed"] == "yes";
-        }
-
-        /// <summary>
         /// The upload terms as HTML (a head and a body), as UploadLegalPage shows them.
         /// </summary>
         /// <param name="user">The signed-in user</param>
@@ -151,7 +110,7 @@ namespace Scout
         /// <summary>
         /// Every CXDataNode of the tree under node, node first, depth first.
         /// </summary>
-        private static List<CXDataNode> GetNodes(CXDataNode node)
+        internal static List<CXDataNode> GetNodes(CXDataNode node)
         {
             List<CXDataNode> nodes = new List<CXDataNode>();
             AddNodes(node, nodes);

@@ -43,7 +43,7 @@ namespace Scout.Tests
             {
                 BackgroundWorker worker = new BackgroundWorker();
                 worker.WorkerReportsProgress = true;
-                worker.DoWork += (s, e) => e.Result = UiOperations.CollectReport(root, worker);
+                worker.DoWork += (s, e) => e.Result = ConsoleModeOperations.CollectReport(root, worker);
                 worker.ProgressChanged += (s, e) => { lock (reported) { reported.Add((string)e.UserState); } };
                 worker.RunWorkerCompleted += (s, e) => completed = e;
                 worker.RunWorkerAsync();
@@ -90,11 +90,11 @@ namespace Scout.Tests
 
             TaasUserInfo user = UiOperations.SignIn(taas);
             int version;
-            Assert.False(UiOperations.IsLegalAgreed(user, out version));
+            Assert.False(ConsoleModeOperations.IsLegalAgreed(user, out version));
             Assert.Contains("<body>", UiOperations.GetLegalHtml(user));
             string msg;
             user.SetLegalAgreed(true, version, "json", out msg);
-            Assert.True(UiOperations.IsLegalAgreed(user, out version));
+            Assert.True(ConsoleModeOperations.IsLegalAgreed(user, out version));
             using (TaasUploadClient client = UiOperations.StartUpload(user, taas, UiOperations.GetLastPackage()))
             {
                 Assert.True(SpinWait.SpinUntil(() => client.IsError() || client.GetStatus() == "Uploaded", TimeSpan.FromMinutes(1)));
