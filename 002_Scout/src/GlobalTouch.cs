@@ -37,7 +37,6 @@ namespace Scout
         /// </summary>
         private static readonly string[,] snapinRunTypes =
         {
-            { "Obrotro.Sdk.Proxy", "XDC" },
             { "Obrotro.Broker.Admin.V2", "XD7" },
             { "Obrotro.Broker.Admin.V1", "XD5" },
             { "Obrotro.XenDesktop.Admin", "XD4" },
@@ -127,7 +126,8 @@ namespace Scout
         }
 
         /// <summary>
-        /// Finds the run type from the admin snap-ins that the shell has; Local when it has none.
+        /// Finds the run type: XDC when the remote PowerShell SDK is installed, else from the admin
+        /// snap-ins that the shell has; Local when it has none.
         /// </summary>
         /// <returns>StaticTouch.Runtype</returns>
         public static RunType GetProductRunType()
@@ -145,6 +145,10 @@ namespace Scout
                             StaticTouch.Runtype = (RunType)Enum.Parse(typeof(RunType), snapinRunTypes[i, 1]);
                         }
                     }
+                }
+                if (CXCwcMethods.IsRemotePoshInstalled())
+                {
+                    StaticTouch.Runtype = RunType.XDC;
                 }
             }
             Logger.Info(MethodBase.GetCurrentMethod().Name, "RunType = " + StaticTouch.Runtype);

@@ -1,5 +1,6 @@
 using System;
 using System.Reflection;
+using Scout.Properties;
 
 namespace Scout
 {
@@ -23,6 +24,19 @@ namespace Scout
             GlobalTouch.SetupLogListner();
             StaticTouch.GlobalMethods = new GlobalTouch();
             GlobalTouch.GetProductRunType();
+            if (StaticTouch.Runtype == RunType.XDC && !CXCwcMethods.IsUserCwcAuthenticated())
+            {
+                Logger.Info(MethodBase.GetCurrentMethod().Name, Resources.CwcNotAuthenticated);
+                if (StaticTouch.ManualMode)
+                {
+                    System.Windows.MessageBox.Show(Resources.CwcNotAuthenticated, Resources.ObrotroScout, System.Windows.MessageBoxButton.OK);
+                }
+                else
+                {
+                    Console.WriteLine(Resources.CwcNotAuthenticated);
+                }
+                return 1;
+            }
             Logger.Info(MethodBase.GetCurrentMethod().Name, "ManualMode = " + StaticTouch.ManualMode);
 
             bool done = true;

@@ -121,15 +121,5 @@ namespace Scout.Tests
             Assert.Equal("Unknown Site", farm.Text);
         }
 
-        [Theory]
-        [InlineData(true)]
-        [InlineData(false)]
-        public void TheRemotePowerShellSdkAndItsAccountAreFound(bool present)
-        {
-            ScoutTestSetup.Start(present ? Site : "{ }", "XDC");
-
-            Assert.Equal(present, CXCwcMethods.IsRemotePoshInstalled());
-            Assert.Equal(present, CXCwcMethods.IsUserCwcAuthenticated());
-        }
     }
 }

@@ -32,24 +32,48 @@ namespace Scout.Tests
             Assert.Null(ConsoleParameters.GetParamValue("noValue"));
         }
 
+        /// <summary>
+        /// Starts ScoutPlus.exe beside the tests with the given arguments.
+        /// </summary>
+        private static int RunScoutPlus(string arguments, out string output)
+        {
+            ProcessStartInfo psi = new ProcessStartInfo("mono", "ScoutPlus.exe " + arguments);
+            psi.UseShellExecute = false;
+            psi.WorkingDirectory = Path.GetDirectoryName(typeof(StaticTouch).Assembly.Location);
+            psi.RedirectStandardOutput = true;
+            using (Process process = Process.Start(psi))
+            {
+                output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return process.ExitCode;
+            }
+        }
+
         [Theory]
         [InlineData("/nonsense")]
         [InlineData("/mode=other")]
         [InlineData("/?")]
         public void HelpIsShownForABadArgumentAndEndsTheProgram(string argument)
         {
-            ProcessStartInfo psi = new ProcessStartInfo("mono", "ScoutPlus.exe " + argument);
-            psi.UseShellExecute = false;
-            psi.WorkingDirectory = Path.GetDirectoryName(typeof(StaticTouch).Assembly.Location);
-            psi.RedirectStandardOutput = true;
-            using (Process process = Process.Start(psi))
-            {
-                string output = process.StandardOutput.ReadToEnd();
-                process.WaitForExit();
+            string output;
+            Assert.Equal(0, RunScoutPlus(argument, out output));
+            Assert.Contains("/key=create", output);
+        }
 
-                Assert.Contains("/key=create", output);
-                Assert.Equal(0, process.ExitCode);
-            }
+        [Fact]
+        public void TheSdkKeyGivesXdcWhichIsRefusedWithoutTheCloudAccount()
+        {
+            ScoutTestSetup.Start(CollectTests.Site.Replace("registryKeys", "noRegistryKeys"), null);
+            Assert.Equal(RunType.XD7, StaticTouch.Runtype);
+
+            ScoutTestSetup.Start(CollectTests.Site.Replace("cwcAccount", "noCwcAccount"), null);
+            Assert.Equal(RunType.XDC, StaticTouch.Runtype);
+            int packages = Directory.GetFiles(StaticTouch.DirReport).Length;
+
+            string output;
+            Assert.Equal(1, RunScoutPlus("/mode=cli /test=collect", out output));
+            Assert.Contains(Properties.Resources.CwcNotAuthenticated, output);
+            Assert.Equal(packages, Directory.GetFiles(StaticTouch.DirReport).Length);
         }
 
         [Fact]
