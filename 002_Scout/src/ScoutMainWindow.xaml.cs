@@ -45,6 +45,19 @@ namespace Scout
         }
 
         /// <summary>
+        /// Ctrl+Shift+H allows the hidden features and shows their button.
+        /// </summary>
+        private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
+        {
+            if (e.Key == Key.H && Keyboard.Modifiers == (ModifierKeys.Control | ModifierKeys.Shift))
+            {
+                StaticTouch.AllowHiddenFeature = true;
+                this.btnHiddenFeatures.Visibility = Visibility.Visible;
+                e.Handled = true;
+            }
+        }
+
+        /// <summary>
         /// Logs an error of a handler and shows it.
         /// </summary>
         /// <param name="method">The handler</param>
@@ -319,7 +332,7 @@ namespace Scout
 
         /// <summary>
         /// Lists the services of the selected machine whose logging can be switched, each with
-        /// its logging read from the machine.
+        /// its logging read from the machine; the WinRM row is On while the WinRM service runs.
         /// </summary>
         private void OnServiceLoggingClick(object sender, RoutedEventArgs e)
         {
@@ -330,15 +343,22 @@ namespace Scout
                 List<MachineServicesConfiguration> services = new List<MachineServicesConfiguration>();
                 foreach (MachineServiceInfo msci in ServiceLoggingConfigHelper.GetServiceLogConfigList(machine.Cdm))
                 {
-                    services.Add(new MachineServicesConfiguration(msci, machine.Cdm));
+                    MachineServicesConfiguration rse = new MachineServicesConfiguration(msci, machine.Cdm);
+                    ServiceLoggingConfigHelper.CheckServiceLogging(rse, true);
+                    services.Add(rse);
                 }
                 foreach (MachineServiceInfo msci in ServiceLoggingConfigHelper.GetWinRMConfigList(machine.Cdm))
                 {
-                    services.Add(new MachineServicesConfiguration(msci, machine.Cdm));
-                }
-                foreach (MachineServicesConfiguration rse in services)
-                {
-                    ServiceLoggingConfigHelper.CheckServiceLogging(rse, true);
+                    MachineServicesConfiguration rse = new MachineServicesConfiguration(msci, machine.Cdm);
+                    try
+                    {
+                        rse.IsButtonOn = ServiceLoggingConfigHelper.GetServiceStateRemote(rse, "WinRM") == "Running";
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.Info(MethodBase.GetCurrentMethod().Name, "Exception: " + ex.Message);
+                    }
+                    services.Add(rse);
                 }
                 this.lvServices.ItemsSource = services;
                 this.gbServices.Header = string.Format(CultureInfo.InvariantCulture, Properties.Resources.MainWindow_ServiceLoggingOf, machine.Fqdn);
