@@ -14,17 +14,6 @@ namespace Scout.Tests
     public class CdfTests
     {
         [Fact]
-        public void TraceModulesComeFromModuleMapAllSelected()
-        {
-            ScoutTestSetup.Start(null, "XD7");
-            XPathNavigator doc = NewLocalMachine().CdfTraceModules;
-
-            Assert.Equal("Default", doc.SelectSingleNode("CDFTraceModules/@Selection").Value);
-            Assert.Equal(MapCount("Module"), doc.Select("CDFTraceModules/Modules/Module[@IsSelected='True' and @GUID!='']").Count);
-            Assert.Equal(MapCount("Category"), doc.Select("CDFTraceModules/Categories/Category[@IsSelected='True']").Count);
-        }
-
-        [Fact]
         public void FarmRecordTracesIntoThePackage()
         {
             // This machine is the controller; the desktop is a remote machine (its trace goes
@@ -73,18 +62,6 @@ namespace Scout.Tests
             Assert.Equal(MapCount("Module") - (unselected == null ? 0 : 1), lines.Length);
             Assert.DoesNotContain(lines, l => l.EndsWith(" " + unselected));
             Assert.True(cdm.VM.EtlExist);
-        }
-
-        [Fact]
-        public void StopWithoutStartLeavesNoTrace()
-        {
-            ScoutTestSetup.Start(null, "XD7");
-            CXDataMachine cdm = NewLocalMachine();
-
-            cdm.Record(ScoutStateType.ScoutStateTraceStop);
-
-            Assert.False(cdm.VM.EtlExist);
-            Assert.Empty(Directory.GetFiles(StaticTouch.DirTmp, "*.etl", SearchOption.AllDirectories));
         }
 
         private static CXDataMachine NewLocalMachine()

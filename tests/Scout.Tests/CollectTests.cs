@@ -72,10 +72,17 @@ namespace Scout.Tests
         {
             ScoutTestSetup.Start(Site, "XD7");
 
-            string zip = new ScoutServiceInterface().LibCollect(false, true);
+            try
+            {
+                string zip = new ScoutServiceInterface().LibCollect(false, true);
 
-            Assert.True(File.Exists(zip));
-            Assert.StartsWith(StaticTouch.GlobalMethods.GConfig.StrSavePath, zip);
+                Assert.True(File.Exists(zip));
+                Assert.StartsWith(StaticTouch.GlobalMethods.GConfig.StrSavePath, zip);
+            }
+            finally
+            {
+                ScoutTestSetup.RemoveServiceFolder();
+            }
         }
 
         [Fact]

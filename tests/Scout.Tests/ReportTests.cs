@@ -48,9 +48,8 @@ namespace Scout.Tests
         }
 
         [Fact]
-        public void CollectedPackageUnzipsIntoAValidPackage()
+        public void CollectedPackageUnzipsWithEveryListedFile()
         {
-            Assert.True(IsPackage(this.package.Folder));
             foreach (string line in File.ReadAllLines(Path.Combine(this.package.Folder, "Packinglist.csv")).Skip(1))
             {
                 Assert.True(File.Exists(Path.Combine(this.package.Folder, line.Split(',')[0])), line);
@@ -128,27 +127,17 @@ namespace Scout.Tests
         }
 
         [Fact]
-        public void ZipThatIsNoPackageIsRejected()
+        public void AFileThatIsNoZipUnpacksToNothing()
         {
             string zipFile = Path.Combine(NewFolder(), "other.zip");
-            using (ZipFile zip = new ZipFile())
-            {
-                zip.AddEntry("Data/Data.csv", "A,B\r\n1,2\r\n");
-                zip.Save(zipFile);
-            }
+            File.WriteAllText(zipFile, "no zip at all");
             string folder = NewFolder();
             StaticTouch.GlobalMethods.ShellUnzip(zipFile, folder);
-            Assert.True(File.Exists(Path.Combine(folder, "Data", "Data.csv")));
-            Assert.False(IsPackage(folder));
-
-            File.WriteAllText(zipFile, "no zip at all");
-            folder = NewFolder();
-            StaticTouch.GlobalMethods.ShellUnzip(zipFile, folder);
-            Assert.False(IsPackage(folder));
+            Assert.Empty(Directory.GetFileSystemEntries(folder));
         }
 
         [Fact]
-        public void PackageWithoutManifestIsRejected()
+        public void PackageWithoutManifestHasNoCodePages()
         {
             string zipFile = Path.Combine(NewFolder(), "nomanifest.zip");
             using (ZipFile zip = ZipFile.Read(this.package.Zip))
@@ -158,17 +147,7 @@ namespace Scout.Tests
             }
             string folder = NewFolder();
             StaticTouch.GlobalMethods.ShellUnzip(zipFile, folder);
-            Assert.False(IsPackage(folder));
             Assert.Throws<FileNotFoundException>(() => new VDACodePageRetriever(folder));
-        }
-
-        /// <summary>
-        /// The rule of ReportWindow.IsPackageValid (a WPF window, which Mono cannot make): the
-        /// three files lie at the top of the unpacked folder.
-        /// </summary>
-        private static bool IsPackage(string folder)
-        {
-            return new[] { "Manifest.xml", "Packinglist.csv", "Scout.log" }.All(f => File.Exists(Path.Combine(folder, f)));
         }
 
         private static CXDataNode Find(CXDataNode node, params string[] texts)

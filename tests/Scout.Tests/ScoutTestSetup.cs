@@ -36,5 +36,20 @@ namespace Scout.Tests
             }
             GlobalTouch.GetProductRunType();
         }
+
+        /// <summary>
+        /// Sets the paths back as the console start does and removes the folder that
+        /// ScoutServiceInterface.SetupPathForNetworkService makes for the service (under Mono, one
+        /// folder of that Windows name in the working folder).
+        /// </summary>
+        public static void RemoveServiceFolder()
+        {
+            Start(null, "Local");
+            string serviceFolder = @"C:\Windows\ServiceProfiles\NetworkService\CallHomeService";
+            if (Directory.Exists(serviceFolder))
+            {
+                Directory.Delete(serviceFolder, true);
+            }
+        }
     }
 }

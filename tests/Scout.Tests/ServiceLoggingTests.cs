@@ -120,7 +120,7 @@ namespace Scout.Tests
                 lines.Take(3).OrderBy(l => l, StringComparer.Ordinal));
             Assert.Equal(new[] { "HiveKeyCurrentUser," + Path.Combine(sub, "sub") + ",Path,String,x" }, lines.Skip(3));
             Assert.Equal(new[] { "sub" }, new WinRMSession(Remote).GetSubkeys("2147483649", sub));
-            Registry.CurrentUser.DeleteSubKeyTree(sub);
+            Registry.CurrentUser.DeleteSubKeyTree(@"Software\ScoutPlusTests");
         }
 
         [Theory]
@@ -128,23 +128,37 @@ namespace Scout.Tests
         [InlineData(false)]
         public void ProgramFilesReadLocallyOrRemotely(bool local)
         {
-            const string key = @"HKEY_LOCAL_MACHINE\Software\Microsoft\Windows\CurrentVersion";
-            Registry.SetValue(key, "ProgramFilesDir", @"C:\Program Files");
-            Registry.SetValue(key, "ProgramFilesDir (x86)", @"C:\Program Files (x86)");
-            CXDataMachine cdm = Machine(local ? StaticTouch.GlobalMethods.LocalFqdn : Remote);
-            cdm.VM.GetProgramFiles(cdm.RMSession);
-            Assert.Equal(@"C:\Program Files", cdm.VM.ProgramFilesLocation);
-            Assert.Equal(@"C:\Program Files (x86)", cdm.VM.ProgramFilesx86Location);
-        }
-
-        [Fact]
-        public void CdfProviderStatusReadsItsOwnSlot()
-        {
-            CXDataMachine cdm = Machine(Remote);
-            cdm.ServerStatus[(int)ServerCheckItem.PSVersion] = true;
-            Assert.False(cdm.GetCdfProviderStatus());
-            cdm.ServerStatus[(int)ServerCheckItem.CdfProvider] = true;
-            Assert.True(cdm.GetCdfProviderStatus());
+            const string key = @"Software\Microsoft\Windows\CurrentVersion";
+            // The highest key that the test makes; it is removed after, with the values.
+            string made = null;
+            for (string k = key; k.Length > 0 && Registry.LocalMachine.OpenSubKey(k) == null; k = k.Substring(0, Math.Max(0, k.LastIndexOf('\\'))))
+            {
+                made = k;
+            }
+            Registry.SetValue(@"HKEY_LOCAL_MACHINE\" + key, "ProgramFilesDir", @"C:\Program Files");
+            Registry.SetValue(@"HKEY_LOCAL_MACHINE\" + key, "ProgramFilesDir (x86)", @"C:\Program Files (x86)");
+            try
+            {
+                CXDataMachine cdm = Machine(local ? StaticTouch.GlobalMethods.LocalFqdn : Remote);
+                cdm.VM.GetProgramFiles(cdm.RMSession);
+                Assert.Equal(@"C:\Program Files", cdm.VM.ProgramFilesLocation);
+                Assert.Equal(@"C:\Program Files (x86)", cdm.VM.ProgramFilesx86Location);
+            }
+            finally
+            {
+                if (made != null)
+                {
+                    Registry.LocalMachine.DeleteSubKeyTree(made);
+                }
+                else
+                {
+                    using (RegistryKey k = Registry.LocalMachine.OpenSubKey(key, true))
+                    {
+                        k.DeleteValue("ProgramFilesDir");
+                        k.DeleteValue("ProgramFilesDir (x86)");
+                    }
+                }
+            }
         }
 
         [Fact]

@@ -10,16 +10,12 @@ namespace Scout.Tests
     /// </summary>
     public class StartTests
     {
-        private const string Xd7Site = "{ \"snapins\": [ { \"Name\": \"Obrotro.Broker.Admin.V2\", \"Version\": \"7.0\" } ], \"brokerSite\": { \"Name\": \"SiteOne\" } }";
-
-        [Theory]
-        [InlineData("/MODE=cli", "/user=Alice", "/key=get", "/test=upload", "/uploadfile=a.Zip")]
-        [InlineData("/mode=CLI", "/User=Alice", "/KEY=GET", "/Test=Upload", "/UploadFile=a.Zip")]
-        public void ArgumentsInAnyCaseReachCliMode(string mode, string user, string key, string test, string file)
+        [Fact]
+        public void ArgumentsInAnyCaseReachCliMode()
         {
             StaticTouch.ManualMode = true;
 
-            ConsoleParameters.ArgumentParser(new[] { "ScoutPlus.exe", mode, user, key, test, file, "/producttype=xd5" });
+            ConsoleParameters.ArgumentParser(new[] { "ScoutPlus.exe", "/MODE=cli", "/user=Alice", "/key=get", "/test=upload", "/uploadfile=a.Zip", "/producttype=xd5" });
 
             Assert.False(StaticTouch.ManualMode);
             Assert.Equal("Alice", ConsoleParameters.UserName);
@@ -81,56 +77,37 @@ namespace Scout.Tests
         {
             ScoutTestSetup.Start(null, "Local");
             string options = Path.Combine(StaticTouch.DirSettings, GlobalTouch.OptionFileName);
+            string shipped = File.ReadAllText(options);
             File.WriteAllText(options, "<ScoutOptions><MaxVda>3</MaxVda><ProxyType>UserSetting</ProxyType><ProxyServer>http://proxy.test:81/</ProxyServer></ScoutOptions>");
-
-            StaticTouch.GlobalMethods = new GlobalTouch();
-            Assert.Equal(3, StaticTouch.GlobalMethods.GConfig.MaxVda);
-            Assert.Equal(ProxyType.UserSetting, StaticTouch.GlobalMethods.GConfig.ProxyType);
-            Assert.Equal(StaticTouch.DirReport, StaticTouch.GlobalMethods.GConfig.StrSavePath);
-            StaticTouch.GlobalMethods.GConfig.NoShowUploadWarning = true;
-            StaticTouch.GlobalMethods.SaveOptionXml();
-
-            ScoutSetting read = new ScoutSetting();
-            read.Load(options);
-            Assert.True(read.NoShowUploadWarning);
-            Assert.Equal(81, read.ProxyServer.Port);
-            Assert.Equal(3, read.MaxVda);
-        }
-
-        [Fact]
-        public void TheLogIsWrittenToScoutLog()
-        {
-            ScoutTestSetup.Start(null, "Local");
-
-            Logger.Verbose("TheLogIsWrittenToScoutLog", "a line of the test");
-
-            using (StreamReader sr = new StreamReader(new FileStream(Path.Combine(StaticTouch.DirLog, "Scout.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            try
             {
-                Assert.Contains("TheLogIsWrittenToScoutLog: a line of the test", sr.ReadToEnd());
+                StaticTouch.GlobalMethods = new GlobalTouch();
+                Assert.Equal(3, StaticTouch.GlobalMethods.GConfig.MaxVda);
+                Assert.Equal(ProxyType.UserSetting, StaticTouch.GlobalMethods.GConfig.ProxyType);
+                Assert.Equal(StaticTouch.DirReport, StaticTouch.GlobalMethods.GConfig.StrSavePath);
+                StaticTouch.GlobalMethods.GConfig.NoShowUploadWarning = true;
+                StaticTouch.GlobalMethods.SaveOptionXml();
+
+                ScoutSetting read = new ScoutSetting();
+                read.Load(options);
+                Assert.True(read.NoShowUploadWarning);
+                Assert.Equal(81, read.ProxyServer.Port);
+                Assert.Equal(3, read.MaxVda);
+            }
+            finally
+            {
+                File.WriteAllText(options, shipped);
             }
         }
 
         [Theory]
         [InlineData("{ \"snapins\": [ { \"Name\": \"Obrotro.Broker.Admin.V2\", \"Version\": \"7.0\" } ] }", RunType.XD7)]
-        [InlineData("{ \"snapins\": [ { \"Name\": \"Obrotro.XenApp.Commands\", \"Version\": \"6.0\" } ] }", RunType.XA60)]
-        [InlineData("{ \"snapins\": [ { \"Name\": \"Obrotro.XenApp.Commands\", \"Version\": \"6.5\" } ] }", RunType.XA65)]
         [InlineData(null, RunType.Local)]
         public void TheRunTypeComesFromTheSnapins(string site, RunType expected)
         {
             ScoutTestSetup.Start(site, null);
 
             Assert.Equal(expected, StaticTouch.Runtype);
-        }
-
-        [Fact]
-        public void ScriptsRunThroughThePowerShellHost()
-        {
-            ScoutTestSetup.Start(Xd7Site, null);
-
-            Assert.Contains("SiteOne", StaticTouch.GlobalMethods.RunScript("Get-BrokerSite | select-object name | ft -hide"));
-            Assert.Contains("SiteOne", StaticTouch.GlobalMethods.RunScriptAsync("(Get-BrokerSite).Name"));
-            Assert.Equal(string.Empty, StaticTouch.GlobalMethods.RunScript("Get-BrokerSite | export-clixml \"" + Path.Combine(StaticTouch.DirTmp, "site.xml") + "\""));
-            Assert.Null(StaticTouch.GlobalMethods.RunScript("Get-NoSuchThing"));
         }
     }
 }

@@ -14,11 +14,15 @@ namespace Scout.Tests
     {
         private readonly string folder = Path.Combine(Path.GetTempPath(), "scoutplus-taas-" + Guid.NewGuid().ToString("N"));
         private readonly TaasSite site;
+        private readonly string options;
+        private readonly string shippedOptions;
 
         public UploadTests()
         {
             this.site = new TaasSite(this.folder, new Dictionary<string, string> { { "Alice", "pw" } }).Start(0);
             ScoutTestSetup.Start(null, "Local");
+            this.options = Path.Combine(StaticTouch.DirSettings, GlobalTouch.OptionFileName);
+            this.shippedOptions = File.ReadAllText(this.options);
             StaticTouch.GlobalMethods.GConfig.TaasSiteUrl = this.site.Address;
             StaticTouch.GlobalMethods.SaveOptionXml();
             File.Delete(Path.Combine(StaticTouch.DirSettings, ConsoleModeOperations.UploadKeyFileName));
@@ -28,6 +32,9 @@ namespace Scout.Tests
         {
             this.site.Stop();
             Directory.Delete(this.folder, true);
+            ScoutTestSetup.RemoveServiceFolder();
+            File.WriteAllText(this.options, this.shippedOptions);
+            File.Delete(Path.Combine(StaticTouch.DirSettings, ConsoleModeOperations.UploadKeyFileName));
         }
 
         [Fact]
