@@ -100,18 +100,18 @@ namespace TaasWebServiceClient
             : this(taasAddress, authKey, authCookies, fn)
         {
             param = "key=" + authKey +
-                    "&cid=" + cid +
+                    "&cid=" + HttpUtility.UrlEncode(cid) +
                     "&desc=" + HttpUtility.UrlEncode(desc) +
-                    "&src=" + src +
+                    "&src=" + HttpUtility.UrlEncode(src) +
                     "&tz=" + GenericHelper.GetTimeZone();
         }
 
         public TaasUploadClient(string taasAddress, CookieContainer authCookies, string cid, string fn, string src, string desc)
             : this(taasAddress, null, authCookies, fn)
         {
-            param = "cid=" + cid +
+            param = "cid=" + HttpUtility.UrlEncode(cid) +
                 "&desc=" + HttpUtility.UrlEncode(desc) +
-                "&src=" + src +
+                "&src=" + HttpUtility.UrlEncode(src) +
                 "&tz=" + GenericHelper.GetTimeZone();
         }
 
@@ -424,6 +424,13 @@ namespace TaasWebServiceClient
                 // Repeated calls return at once.
                 this.disposed = true;
             }
+
+            if (disposing)
+            {
+                // The two hash providers hold native handles.
+                if (md5Chunk != null) md5Chunk.Dispose();
+                if (md5File != null) md5File.Dispose();
+            }
         }
 
         /// <summary>
@@ -684,6 +691,8 @@ namespace TaasWebServiceClient
                     if (len != (idx < totChunkNum - 1 ? CHUNKSIZE : ((fileSize - 1) % CHUNKSIZE + 1)))
                     {
                         chunkDataManager.Free(data);
+                        // As for a failed open, a new chunk gives its index back.
+                        if (next) nextChunkIdx = idx;
                         errorMessage = "Failed reading file: " + fileName;
                         if (status == STATUSRUNNING || status == STATUSPAUSE)
                             status = STATUSERROR;

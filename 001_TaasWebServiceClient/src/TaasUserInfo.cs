@@ -58,7 +58,7 @@ namespace TaasWebServiceClient
         public void GetKey(out string res)
         {
             string urlRequest = this.TaasSiteAddress + "upload/key/get/";
-            var httpWRequest = WebRequest.Create(urlRequest) as HttpWebRequest;
+            HttpWebRequest httpWRequest = proxyStrategy.CreateHttpWebRequestWithProperProxy(new Uri(urlRequest));
             httpWRequest.CookieContainer = this.authCookies;
 
             httpWRequest.ContentType = "application/x-www-form-urlencoded";

@@ -4,6 +4,8 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using TaasStandIn;
@@ -97,6 +99,36 @@ namespace TaasWebServiceClient.Tests
 
             Assert.Contains("{ \"name\": \"nightly\", \"key\": \"" + key + "\" }", list);
             this.AssertUploaded(upload, file);
+        }
+
+        [Fact]
+        public void TheKeyListGoesThroughTheProxy()
+        {
+            var user = new TaasUserInfo(this.address, "ann", "secret", null);
+            var proxy = new TcpListener(IPAddress.Loopback, 0);
+            proxy.Start();
+            string requestLine = null;
+            var answer = new Thread(() =>
+            {
+                using (TcpClient client = proxy.AcceptTcpClient())
+                using (NetworkStream stream = client.GetStream())
+                {
+                    requestLine = new StreamReader(stream).ReadLine();
+                    byte[] reply = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 14\r\nConnection: close\r\n\r\n{ \"keys\": [] }");
+                    stream.Write(reply, 0, reply.Length);
+                }
+            }) { IsBackground = true };
+            answer.Start();
+            user.SetProxyStrategy(new ProxyStrategy(ProxyMode.User, new Uri("http://127.0.0.1:" + ((IPEndPoint)proxy.LocalEndpoint).Port + "/"), null));
+            user.TaasSiteAddress = "http://taas.invalid/";
+            string list;
+
+            user.GetKey(out list);
+
+            answer.Join();
+            proxy.Stop();
+            Assert.Equal("POST http://taas.invalid/upload/key/get/ HTTP/1.1", requestLine);
+            Assert.Equal("{ \"keys\": [] }", list);
         }
 
         [Fact]
