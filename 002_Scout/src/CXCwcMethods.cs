@@ -35,8 +35,8 @@ namespace Scout
             // Any non-empty output counts as the key existing; the content is never inspected.
             string data = StaticTouch.GlobalMethods.RunScript(command);
             // Only trailing CR and LF are stripped, so output of just spaces still counts as
-            // existing.
-            data = data.TrimEnd('\r', '\n');
+            // existing. A script that failed gives null, which counts as missing.
+            data = data?.TrimEnd('\r', '\n');
 
             if (string.IsNullOrEmpty(data))
             {

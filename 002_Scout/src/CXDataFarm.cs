@@ -392,10 +392,20 @@ namespace Scout
                                                     String[] array = stripped.Split('\\');
 
                                                     String strippedDns = array[array.Length - 1];
-                                                    IPHostEntry hostEntry = Dns.GetHostEntry(strippedDns);
+                                                    // A name that DNS does not resolve is kept as it
+                                                    // is, so the other machines are still listed.
+                                                    String hostName = strippedDns;
+                                                    try
+                                                    {
+                                                        hostName = Dns.GetHostEntry(strippedDns).HostName;
+                                                    }
+                                                    catch (System.Net.Sockets.SocketException ex)
+                                                    {
+                                                        Logger.Info(System.Reflection.MethodBase.GetCurrentMethod().Name, "Exception: " + ex.Message);
+                                                    }
                                                     // For XD4 controllers, the sibling after Name is
                                                     // Version, following the select-object order.
-                                                    ObrotroVirtualMachine vm = new ObrotroVirtualMachine(hostEntry.HostName, Environment.UserName, vmt, xn.NextSibling.InnerText, "None");
+                                                    ObrotroVirtualMachine vm = new ObrotroVirtualMachine(hostName, Environment.UserName, vmt, xn.NextSibling.InnerText, "None");
                                                     vmlist.Add(vm);
                                                 }
                                             }
@@ -410,11 +420,21 @@ namespace Scout
                                                     String[] array = stripped.Split('\\');
 
                                                     String strippedDns = array[array.Length - 1];
-                                                    IPHostEntry hostEntry = Dns.GetHostEntry(strippedDns);
+                                                    // A name that DNS does not resolve is kept as it
+                                                    // is, so the other machines are still listed.
+                                                    String hostName = strippedDns;
+                                                    try
+                                                    {
+                                                        hostName = Dns.GetHostEntry(strippedDns).HostName;
+                                                    }
+                                                    catch (System.Net.Sockets.SocketException ex)
+                                                    {
+                                                        Logger.Info(System.Reflection.MethodBase.GetCurrentMethod().Name, "Exception: " + ex.Message);
+                                                    }
                                                     // For XD4 desktops, the siblings follow Name as
                                                     // AssignedUserName and then AgentVersion, following
                                                     // the select-object order.
-                                                    ObrotroVirtualMachine vm = new ObrotroVirtualMachine(hostEntry.HostName, xn.NextSibling.InnerText, vmt, xn.NextSibling.NextSibling.InnerText, "None");
+                                                    ObrotroVirtualMachine vm = new ObrotroVirtualMachine(hostName, xn.NextSibling.InnerText, vmt, xn.NextSibling.NextSibling.InnerText, "None");
                                                     vmlist.Add(vm);
                                                 }
                                             }

@@ -48,13 +48,15 @@ namespace Scout
             }
             catch (NullReferenceException ex)
             {
-                // On a load or parse failure the error is only logged, so the node is left with no
-                // children, and GetFarm's Nodes[0] then throws.
+                // A parse failure or a missing Farm node is logged and passed on to the caller, as
+                // a missing file is, since a node without its farm serves no job.
                 Logger.Info(MethodBase.GetCurrentMethod().Name, "Exception: " + ex.Message);
+                throw;
             }
             catch (XmlException xe)
             {
                 Logger.Info(MethodBase.GetCurrentMethod().Name, "Exception: " + xe.Message);
+                throw;
             }
 
         }

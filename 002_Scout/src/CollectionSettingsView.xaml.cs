@@ -214,9 +214,9 @@ namespace Scout
                 this.cxs.CdfLogSize = int.Parse(this.tbCDFSize.Text, CultureInfo.InvariantCulture);
 
                 // The CDF mode is taken from whichever radio button in spRadioButtons is checked.
-                // Its Tag string is what is stored.
+                // Its Tag string is what is stored; with none checked the stored mode stays.
                 RadioButton rbChanged = this.spRadioButtons.Children.OfType<RadioButton>().FirstOrDefault((RadioButton r) => r.IsChecked == true);
-                this.cxs.CdfMode = rbChanged.Tag.ToString();
+                this.cxs.CdfMode = rbChanged == null ? this.cxs.CdfMode : rbChanged.Tag.ToString();
 
                 // save configration for proxy methods
                 if ((bool)this.rbNoProxy.IsChecked)

@@ -45,6 +45,11 @@ namespace Scout
                 Logger.Info(MethodBase.GetCurrentMethod().Name,
                      "Exception: " + ex.Message);
             }
+            catch (IOException ex)
+            {
+                Logger.Info(MethodBase.GetCurrentMethod().Name,
+                     "Exception: " + ex.Message);
+            }
             TreeViewItem tvi = EnumCreateTreeNode(cxdNode);
             if (tvi != null)
             {

@@ -16,10 +16,11 @@ namespace Scout
         /// </summary>
         private string uploadedFile;
         /// <summary>
-        /// Static, so the guard is shared by every ScoutServiceInterface instance; it is a plain
-        /// bool with no lock or volatile.
+        /// Static, so the guard is shared by every ScoutServiceInterface instance; it is checked
+        /// and set under runningLock.
         /// </summary>
         private static bool isRunning = false;
+        private static readonly object runningLock = new object();
 
         /// <summary>
         ///     Librareies the collect.
@@ -213,17 +214,29 @@ namespace Scout
 
         private void ThreadProc(object obj)
         {
-            // The check and the set that follows are not atomic, so two threads starting together
-            // can both get through.
-            if (isRunning == true)
-                return;
+            // The check and the set that follows are one step, so of two threads starting
+            // together only one gets through.
+            lock (runningLock)
+            {
+                if (isRunning == true)
+                    return;
 
-            isRunning = true;
+                isRunning = true;
+            }
             object[] arr = (object[])obj;
-            // If collection throws, the flag is never reset and every later call returns at once
-            // with no file.
-            DoServiceCollect(arr);
-            isRunning = false;
+            // A collection that throws is logged and gives no file; the flag is reset either way.
+            try
+            {
+                DoServiceCollect(arr);
+            }
+            catch (Exception e)
+            {
+                Logger.Info(MethodBase.GetCurrentMethod().Name, "Exception: " + e.Message);
+            }
+            finally
+            {
+                isRunning = false;
+            }
         }
 
         private void DoServiceCollect(object [] objs)

@@ -413,10 +413,6 @@ namespace Scout
                         ChangeServiceLoggingSettingRegular(rse, isEnable);
                         break;
                 }
-
-                // Set even when the called method caught its own exception and set Status false. A
-                // true Status here can therefore hide a failed edit.
-                rse.Status = true;
             }
             catch (System.ServiceProcess.TimeoutException ex)
             {
@@ -898,6 +894,7 @@ namespace Scout
                 ChangeService(winRMSession, rse, false);
                 ChangeDependentServices(winRMSession, rse, collectService, true);
                 ChangeService(winRMSession, rse, true);
+                winRMSession.Discard();
             }
             catch (NullReferenceException ex)
             {

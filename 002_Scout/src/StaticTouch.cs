@@ -384,20 +384,22 @@ namespace Scout
 
         /// <summary>
         /// Matches a machine name anywhere in the path, ignoring case; when several names match,
-        /// the last one enumerated wins, and Hashtable order is not defined.
+        /// the longest one wins, so "vda10" is not taken for "vda1".
         /// </summary>
         internal int this[string txtLogPath]
         {
             get
             {
                 int vcp = 0;
+                int matched = 0;
                 if (name2Cp != null)
                 {
                     foreach (string machine in name2Cp.Keys)
                     {
-                        if (txtLogPath.IndexOf(machine, StringComparison.OrdinalIgnoreCase) != -1)
+                        if (machine.Length > matched && txtLogPath.IndexOf(machine, StringComparison.OrdinalIgnoreCase) != -1)
                         {
                             vcp = (int)name2Cp[machine];
+                            matched = machine.Length;
                         }
                     }
                 }
@@ -489,9 +491,8 @@ namespace Scout
                         {
                             // seconds line is value
                             string valLine = sr.ReadLine();
-                            // The length check only guards against an empty line; vals[ix] can
-                            // still be out of range when there are fewer fields than ix+1.
-                            if (valLine != null && valLine.Length > ix)
+                            // The line must hold at least ix+1 fields.
+                            if (valLine != null && valLine.Split(new char[] { ',' }).Length > ix)
                             {
                                 string[] vals = valLine.Split(new char[] { ',' });
                                 try

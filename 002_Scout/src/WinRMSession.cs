@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Security;
 using System.Xml;
 using System.Xml.XPath;
 
@@ -51,6 +52,7 @@ namespace Scout
                     // stays null. Later calls then fail, and their NullReferenceException is
                     // caught and logged.
                     Marshal.ReleaseComObject(manOptions);
+                    manOptions = null;
                 }
             }
 
@@ -84,12 +86,6 @@ namespace Scout
             {
                 Logger.Info(MethodBase.GetCurrentMethod().Name, "Exception " + e.Message);
             }
-            finally
-            {
-                // The finally block releases the session COM object even when the call succeeds,
-                // so the session cannot be used again after Get.
-                Marshal.ReleaseComObject(ManSession);
-            }
             return null;
         }
 
@@ -114,12 +110,13 @@ namespace Scout
         }
 
         /// <summary>
-        /// This releases both COM objects; the instance cannot be used after this call.
+        /// This releases both COM objects (those that exist); the instance cannot be used after
+        /// this call.
         /// </summary>
         public void Discard()
         {
-            Marshal.ReleaseComObject(manSession);
-            Marshal.ReleaseComObject(manOptions);
+            if (manSession != null) Marshal.ReleaseComObject(manSession);
+            if (manOptions != null) Marshal.ReleaseComObject(manOptions);
         }
         #endregion
 
@@ -144,10 +141,10 @@ namespace Scout
                 string selectorSetStr = String.Format(CultureInfo.InvariantCulture, "{0}{1}", resURI, "StdRegProv");
 
                 // The request body is the StdRegProv method input element named "<action>_INPUT".
-                // hkey, subkey and the other arguments are inserted without XML escaping.
+                // The key and value names are XML-escaped, as a name may hold '&' or '<'.
                 string actionInput = String.Format(CultureInfo.InvariantCulture, "<p:{0}_INPUT xmlns:p=\"{1}\">", actionValue, selectorSetStr);
                 actionInput += String.Format(CultureInfo.InvariantCulture, "<p:hDefKey>{0}</p:hDefKey>",hkey);
-                actionInput += String.Format(CultureInfo.InvariantCulture, "<p:sSubKeyName>{0}</p:sSubKeyName>", subkey);
+                actionInput += String.Format(CultureInfo.InvariantCulture, "<p:sSubKeyName>{0}</p:sSubKeyName>", SecurityElement.Escape(subkey));
                 actionInput += String.Format(CultureInfo.InvariantCulture, "</p:{0}_INPUT>", actionValue);
 
                 // Invoke Enumeration via Invoke
@@ -189,10 +186,10 @@ namespace Scout
 
                 string actionInput = String.Format(CultureInfo.InvariantCulture, "<p:{0}_INPUT xmlns:p=\"{1}\">", action, selectorSetStr);
                 actionInput += String.Format(CultureInfo.InvariantCulture, "<p:hDefKey>{0}</p:hDefKey>", hkey);
-                actionInput += String.Format(CultureInfo.InvariantCulture, "<p:sSubKeyName>{0}</p:sSubKeyName>", subkey);
+                actionInput += String.Format(CultureInfo.InvariantCulture, "<p:sSubKeyName>{0}</p:sSubKeyName>", SecurityElement.Escape(subkey));
 
                 // Need to provide parameter for DWORD, QWORD, String, ExpandString and Binary
-                actionInput += String.Format(CultureInfo.InvariantCulture, "<p:sValueName>{0}</p:sValueName>", valueName);
+                actionInput += String.Format(CultureInfo.InvariantCulture, "<p:sValueName>{0}</p:sValueName>", SecurityElement.Escape(valueName));
 
                 actionInput += String.Format(CultureInfo.InvariantCulture, "</p:{0}_INPUT>", action);
 
@@ -243,9 +240,18 @@ namespace Scout
                     sval = String.Format(CultureInfo.InvariantCulture, "{0:X16}",
                         ulong.Parse(valstring, CultureInfo.InvariantCulture));
                     break;
+                case RegistryValueKind.MultiString:
+                    // Each child element holds one of the strings; they are joined with "\0" as
+                    // reg.exe shows them, so "a" and "b" give "a\0b".
+                    for (int i = 1; i < val.DocumentElement.ChildNodes.Count; i++)
+                    {
+                        valstring += "\\0" + val.DocumentElement.ChildNodes[i].InnerText;
+                    }
+
+                    sval = StaticTouch.GlobalMethods.ConvertToCsv(valstring);
+                    break;
                 case RegistryValueKind.String:
                 case RegistryValueKind.ExpandString:
-                case RegistryValueKind.MultiString:
                     // String data is passed through ConvertToCsv because the report line is
                     // comma-separated.
                     sval = StaticTouch.GlobalMethods.ConvertToCsv(valstring);

@@ -72,14 +72,15 @@ namespace Scout
 
         /// <summary>
         /// Reads the Selection attribute on the trace settings root. When it is "DEFAULT" in any
-        /// case, every category starts checked. Otherwise each category takes the IsSelected value
-        /// stored under Categories/Category with a matching Name.
+        /// case, or there is no machine (a window of a control file), every category starts
+        /// checked. Otherwise each category takes the IsSelected value stored under
+        /// Categories/Category with a matching Name, and one with no stored node starts unchecked.
         /// </summary>
         public void DisplayCategoryList()
         {
-            XmlNode rootnode = ((XmlDocument)cdm.CdfTraceModules.UnderlyingObject).DocumentElement;
+            XmlNode rootnode = cdm == null ? null : ((XmlDocument)cdm.CdfTraceModules.UnderlyingObject).DocumentElement;
 
-            Boolean isdefault = ((string)rootnode.Attributes["Selection"].Value).ToUpper(CultureInfo.InvariantCulture) == "DEFAULT";
+            Boolean isdefault = rootnode == null || ((string)rootnode.Attributes["Selection"].Value).ToUpper(CultureInfo.InvariantCulture) == "DEFAULT";
             CategoryList = new ObservableCollection<CdfCategory>();
             foreach (KeyValuePair<string, List<string>> kvpa in dictcat2mod)
             {
@@ -95,7 +96,7 @@ namespace Scout
                     cnode = (XmlNode)rootnode.SelectSingleNode(string.Format(CultureInfo.InvariantCulture, "Categories/Category[@Name='{0}']", cda.CategoryName));
                     // Compared in upper case, so both the "True" written by bool.ToString() and
                     // "true" read as checked.
-                    cda.IsSelected = ((string)cnode.Attributes["IsSelected"].Value).ToUpper(CultureInfo.InvariantCulture) == "TRUE";
+                    cda.IsSelected = cnode != null && ((string)cnode.Attributes["IsSelected"].Value).ToUpper(CultureInfo.InvariantCulture) == "TRUE";
                 }
             }
             this.Catlist.DataContext = this;

@@ -32,9 +32,9 @@ namespace Scout
             string headText = string.Empty;
             string bodyText = string.Empty;
             this.ProcessHTML(html, ref headText, ref bodyText);
-            // The body tag is added after the text has been parsed, so it is never part of the XML
-            // check above.
-            html += "<body scroll=\"no\" style=\"text-align:justify;margin-left:15px;margin-right:15px\">";
+            // The styled body tag is added after the text has been parsed, so it is never part of
+            // the XML check above; it opens the body, whose parsed text follows it.
+            html = "<html><head><title>" + System.Net.WebUtility.HtmlEncode(headText) + "</title></head><body scroll=\"no\" style=\"text-align:justify;margin-left:15px;margin-right:15px\">" + bodyText + "</html>";
             FormWeb.DocumentText = html;
         }
 

@@ -25,7 +25,7 @@ namespace Scout.Tests
   ""farm"": { ""FarmName"": ""FarmOne"", ""Name"": ""FarmOne"" },
   ""xaServers"": [ { ""ServerName"": ""XA1"", ""ObrotroVersion"": ""6.5"", ""ZoneName"": ""ZoneA"" } ],
   ""xdControllers"": [ { ""Name"": ""SITE\\localhost$"", ""Version"": ""4.0"" } ],
-  ""xdVirtualDesktops"": [ { ""Name"": ""SITE\\localhost$"", ""AssignedUserName"": ""SITE\\ann"", ""AgentVersion"": ""4.0"" } ],
+  ""xdVirtualDesktops"": [ { ""Name"": ""SITE\\localhost$"", ""AssignedUserName"": ""SITE\\ann"", ""AgentVersion"": ""4.0"" }, { ""Name"": ""SITE\\unresolved$"", ""AssignedUserName"": ""SITE\\bob"", ""AgentVersion"": ""4.0"" } ],
   ""cwcAccount"": { ""CustomerId"": ""c1"", ""UserName"": ""ann"" },
   ""registryKeys"": [ ""Software\\Obrotro\\SDKProxy\\Snapin\\Obrotro.Sdk.Proxy"" ]
 }";
@@ -71,9 +71,14 @@ namespace Scout.Tests
         public void TheServiceInterfaceCollectsWithoutUpload()
         {
             ScoutTestSetup.Start(Site, "XD7");
+            string config = Path.Combine(StaticTouch.DirSettings, "DataConfig.Xml");
+            byte[] shipped = File.ReadAllBytes(config);
 
             try
             {
+                File.WriteAllText(config, "<root>");
+                Assert.Null(new ScoutServiceInterface().LibCollect(false, true));
+                File.WriteAllBytes(config, shipped);
                 string zip = new ScoutServiceInterface().LibCollect(false, true);
 
                 Assert.True(File.Exists(zip));
@@ -81,6 +86,7 @@ namespace Scout.Tests
             }
             finally
             {
+                File.WriteAllBytes(config, shipped);
                 ScoutTestSetup.RemoveServiceFolder();
             }
         }
@@ -103,9 +109,9 @@ namespace Scout.Tests
         }
 
         [Theory]
-        [InlineData("XA65", "XA1.", "ZoneA")]
-        [InlineData("XD4", "localhost", "None")]
-        public void ServersAndXd4NamesAreParsed(string runType, string name, string zone)
+        [InlineData("XA65", "XA1.", "ZoneA", "XA1.")]
+        [InlineData("XD4", "localhost", "None", "unresolved")]
+        public void ServersAndXd4NamesAreParsed(string runType, string name, string zone, string last)
         {
             ScoutTestSetup.Start(Site, runType);
 
@@ -113,6 +119,7 @@ namespace Scout.Tests
 
             ObrotroVirtualMachine vm = root.GetFarm().VMNodeListAll[0].VM;
             Assert.StartsWith(name, vm.VMMachineName);
+            Assert.StartsWith(last, root.GetFarm().VMNodeListAll.Last().VM.VMMachineName);
             Assert.Equal(zone, vm.Zone);
             Assert.Equal("FarmOne", root.GetFarm().Text);
         }
@@ -126,6 +133,10 @@ namespace Scout.Tests
 
             Assert.Equal(StaticTouch.GlobalMethods.LocalFqdn, farm.VMNodeListAll.Single().Text);
             Assert.Equal("Unknown Site", farm.Text);
+            string broken = Path.Combine(Path.GetTempPath(), "scoutplus-broken-" + Guid.NewGuid().ToString("N") + ".xml");
+            File.WriteAllText(broken, "<root>");
+            Assert.Throws<XmlException>(() => new CXDataXenDesktop(broken, null, null));
+            File.Delete(broken);
         }
 
     }

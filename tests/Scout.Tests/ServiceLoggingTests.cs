@@ -112,14 +112,17 @@ namespace Scout.Tests
                 k.SetValue("Name", "a,b");
                 k.SetValue("Count", 255, RegistryValueKind.DWord);
                 k.SetValue("Blob", new byte[] { 1, 171, 255 });
+                k.SetValue("Lines", new[] { "a", "b" });
                 k.CreateSubKey("sub").SetValue("Path", "x");
             }
             string[] lines = Details(sub);
             string head = "HiveKeyCurrentUser," + sub;
-            Assert.Equal(new[] { head + ",Blob,Binary,01ABFF", head + ",Count,DWord,000000FF", head + ",Name,String,\"a,b\"" },
-                lines.Take(3).OrderBy(l => l, StringComparer.Ordinal));
-            Assert.Equal(new[] { "HiveKeyCurrentUser," + Path.Combine(sub, "sub") + ",Path,String,x" }, lines.Skip(3));
-            Assert.Equal(new[] { "sub" }, new WinRMSession(Remote).GetSubkeys("2147483649", sub));
+            Assert.Equal(new[] { head + ",Blob,Binary,01ABFF", head + ",Count,DWord,000000FF", head + ",Lines,MultiString,a\\0b", head + ",Name,String,\"a,b\"" },
+                lines.Take(4).OrderBy(l => l, StringComparer.Ordinal));
+            Assert.Equal(new[] { "HiveKeyCurrentUser," + Path.Combine(sub, "sub") + ",Path,String,x" }, lines.Skip(4));
+            WinRMSession session = new WinRMSession(Remote);
+            Assert.NotNull(session.Get("http://schemas.microsoft.com/wbem/wsman/1/wmi/root/cimv2/Win32_OperatingSystem", string.Empty, string.Empty));
+            Assert.Equal(new[] { "sub" }, session.GetSubkeys("2147483649", sub));
             Registry.CurrentUser.DeleteSubKeyTree(@"Software\ScoutPlusTests");
         }
 

@@ -70,6 +70,17 @@ namespace Scout.Tests
             Assert.Equal(1, RunScoutPlus("/mode=cli /test=collect", out output));
             Assert.Contains(Properties.Resources.CwcNotAuthenticated, output);
             Assert.Equal(packages, Directory.GetFiles(StaticTouch.DirReport).Length);
+
+            string pwsh = Environment.GetEnvironmentVariable("PWSH");
+            Environment.SetEnvironmentVariable("PWSH", Path.Combine(Path.GetTempPath(), "no-pwsh-here"));
+            try
+            {
+                Assert.False(CXCwcMethods.IsRemotePoshInstalled());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PWSH", pwsh);
+            }
         }
 
         [Fact]
