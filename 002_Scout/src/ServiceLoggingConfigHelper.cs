@@ -140,16 +140,21 @@ namespace Scout
             // is ordinal and case-sensitive.
             string configPathName = null;
 
-            ManagementClass managementClass = new ManagementClass("Win32_Service");
-           
             // Enumerates every Win32_Service instance on the local machine and stops at the first
-            // match.
-            foreach (ManagementObject managementObject in managementClass.GetInstances())
+            // match. The class, the collection and each instance are disposed.
+            using (ManagementClass managementClass = new ManagementClass("Win32_Service"))
+            using (ManagementObjectCollection instances = managementClass.GetInstances())
             {
-                if (managementObject.GetPropertyValue("Name").ToString() == rse.Msci.Name)
+                foreach (ManagementObject managementObject in instances)
                 {
-                    configPathName = managementObject.GetPropertyValue("PathName").ToString();
-                    break;
+                    using (managementObject)
+                    {
+                        if (managementObject.GetPropertyValue("Name").ToString() == rse.Msci.Name)
+                        {
+                            configPathName = managementObject.GetPropertyValue("PathName").ToString();
+                            break;
+                        }
+                    }
                 }
             }
 
@@ -750,6 +755,10 @@ namespace Scout
             catch (InvalidOperationException ex)
             {
                 Logger.Info(System.Reflection.MethodBase.GetCurrentMethod().Name, "Exception: " + ex.Message);
+            }
+            finally
+            {
+                sc.Dispose();
             }
 
             Logger.Info(System.Reflection.MethodBase.GetCurrentMethod().Name, "Eixt");

@@ -392,12 +392,12 @@ namespace Scout
                     {
                         XmlNode xn = xmlSubKeysDoc.DocumentElement.ChildNodes[i];
                         Logger.Verbose(MethodBase.GetCurrentMethod().Name,
-                           String.Format(CultureInfo.InvariantCulture, "subkey: {0}", System.IO.Path.Combine(subkey, xn.InnerText)));
+                           String.Format(CultureInfo.InvariantCulture, "subkey: {0}", subkey + "\\" + xn.InnerText));
                         
-                        // Path.Combine joins the names with a backslash, which is the registry
-                        // path separator. The recursion goes one call deeper for each level of key
-                        // nesting.
-                        RetrieveRegistryDetails(defKey, System.IO.Path.Combine(subkey,xn.InnerText), 
+                        // The names are joined with a backslash, the registry path separator; a
+                        // key name may hold characters that a file path may not. The recursion
+                        // goes one call deeper for each level of key nesting.
+                        RetrieveRegistryDetails(defKey, subkey + "\\" + xn.InnerText, 
                             recursive, dirPath, sw);                      
                     }
                 }

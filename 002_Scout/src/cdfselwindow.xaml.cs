@@ -209,15 +209,16 @@ namespace Scout
         /// </summary>
         public void ReadModuleList(string ctlfile)
         {
-            StreamReader sr = new StreamReader(string.IsNullOrEmpty(ctlfile) ? "xa.ctl" : ctlfile);
-            ModuleList = new ObservableCollection<CdfModule>();
-            string x = null;
-            while ((x = sr.ReadLine()) != null)
+            using (StreamReader sr = new StreamReader(string.IsNullOrEmpty(ctlfile) ? "xa.ctl" : ctlfile))
             {
-                var xx = x.Trim().Split(' ');
-                ModuleList.Add(new CdfModule(true, xx[1], new Guid(xx[0])));
+                ModuleList = new ObservableCollection<CdfModule>();
+                string x = null;
+                while ((x = sr.ReadLine()) != null)
+                {
+                    var xx = x.Trim().Split(' ');
+                    ModuleList.Add(new CdfModule(true, xx[1], new Guid(xx[0])));
+                }
             }
-            sr.Close();
         }
 
         /// <summary>
@@ -315,6 +316,11 @@ namespace Scout
                 {
                     Logger.Info(MethodBase.GetCurrentMethod().Name, "Exception: " + ex.Message);
                 }
+                catch (XPathException ex)
+                {
+                    // A name with an apostrophe does not fit the quoted XPath literal.
+                    Logger.Info(MethodBase.GetCurrentMethod().Name, "Exception: " + ex.Message);
+                }
                 catch (ArgumentNullException ex)
                 {
                     Logger.Info(MethodBase.GetCurrentMethod().Name, "Exception: " + ex.Message);
@@ -348,6 +354,10 @@ namespace Scout
                     }
                 }
                 catch (XmlException ex)
+                {
+                    Logger.Info(MethodBase.GetCurrentMethod().Name, "Exception: " + ex.Message);
+                }
+                catch (XPathException ex)
                 {
                     Logger.Info(MethodBase.GetCurrentMethod().Name, "Exception: " + ex.Message);
                 }
@@ -443,6 +453,11 @@ namespace Scout
         private void Cdfsel_window_Loaded (object sender, RoutedEventArgs e)
         {
             ListBoxItem myitem = VisualTreeHelpers.FindChild<ListBoxItem>(this.ModList);
+            // With no module listed there is no item to measure, and the width stays as it is.
+            if (myitem == null)
+            {
+                return;
+            }
             UIElement parent = (UIElement)VisualTreeHelper.GetParent(myitem);
             int total = VisualTreeHelper.GetChildrenCount(parent);
             double size = myitem.ActualWidth;

@@ -119,7 +119,7 @@ namespace Scout.Tests
             string head = "HiveKeyCurrentUser," + sub;
             Assert.Equal(new[] { head + ",Blob,Binary,01ABFF", head + ",Count,DWord,000000FF", head + ",Lines,MultiString,a\\0b", head + ",Name,String,\"a,b\"" },
                 lines.Take(4).OrderBy(l => l, StringComparer.Ordinal));
-            Assert.Equal(new[] { "HiveKeyCurrentUser," + Path.Combine(sub, "sub") + ",Path,String,x" }, lines.Skip(4));
+            Assert.Equal(new[] { "HiveKeyCurrentUser," + sub + "\\sub,Path,String,x" }, lines.Skip(4));
             WinRMSession session = new WinRMSession(Remote);
             Assert.NotNull(session.Get("http://schemas.microsoft.com/wbem/wsman/1/wmi/root/cimv2/Win32_OperatingSystem", string.Empty, string.Empty));
             Assert.Equal(new[] { "sub" }, session.GetSubkeys("2147483649", sub));
