@@ -78,8 +78,8 @@ namespace Scout
             t.Join();
 
             Logger.Info("LibCollect 2", "UploadedFile = " + uploadedFile);
-            // Null when the collection was skipped because another run was in progress, or when
-            // the upload step gave null; with noUpload it is the saved report path.
+            // Null when the collection was skipped because another run was in progress, when it
+            // failed, or when the upload step gave null; with noUpload it is the saved report path.
             return this.uploadedFile;
         }
 
