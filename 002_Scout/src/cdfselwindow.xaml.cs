@@ -93,10 +93,18 @@ namespace Scout
                 XmlNode cnode;
                 foreach (CdfCategory cda in CategoryList)
                 {
-                    cnode = (XmlNode)rootnode.SelectSingleNode(string.Format(CultureInfo.InvariantCulture, "Categories/Category[@Name='{0}']", cda.CategoryName));
-                    // Compared in upper case, so both the "True" written by bool.ToString() and
-                    // "true" read as checked.
-                    cda.IsSelected = cnode != null && ((string)cnode.Attributes["IsSelected"].Value).ToUpper(CultureInfo.InvariantCulture) == "TRUE";
+                    try
+                    {
+                        cnode = (XmlNode)rootnode.SelectSingleNode(string.Format(CultureInfo.InvariantCulture, "Categories/Category[@Name='{0}']", cda.CategoryName));
+                        // Compared in upper case, so both the "True" written by bool.ToString() and
+                        // "true" read as checked.
+                        cda.IsSelected = cnode != null && ((string)cnode.Attributes["IsSelected"].Value).ToUpper(CultureInfo.InvariantCulture) == "TRUE";
+                    }
+                    catch (XPathException ex)
+                    {
+                        // A name with an apostrophe does not fit the quoted XPath literal.
+                        Logger.Info(MethodBase.GetCurrentMethod().Name, "Exception: " + ex.Message);
+                    }
                 }
             }
             this.Catlist.DataContext = this;
