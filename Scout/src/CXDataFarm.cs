@@ -30,14 +30,14 @@ namespace Scout
         /// Backing field for LocalCdm. It is set while machine nodes are created and stays null if
         /// no node matches the local FQDN.
         /// </summary>
-        private CXDataMachine ck = null;
+        private CXDataMachine localCdm = null;
         /// <summary>
         /// the cdm represents server installed both infrastructure and CXA component
         /// </summary>
         public CXDataMachine LocalCdm
         {
-            get { return ck; }
-            set { ck = value; }
+            get { return localCdm; }
+            set { localCdm = value; }
         }
 
         public CXDataFarm(XPathNavigator xn, BackgroundWorker uiBackgroundWorker, Object selectedServers)

@@ -485,9 +485,9 @@ namespace Scout
                         settings.Add("LogFileName", rse.Msci.LogFileFullName);
 
                         // Create the log file folder in case it didn't exist.
-                        string logFolderPath = ServiceLoggingConfigHelper.ConvertToUnc(rse.Cdm.VM.VMMachineName, rse.Msci.LogFileFullName);
-                        Logger.Info(System.Reflection.MethodBase.GetCurrentMethod().Name, string.Format("Create Folder {0}", Path.GetDirectoryName(logFolderPath)));
-                        Directory.CreateDirectory(Path.GetDirectoryName(logFolderPath));
+                        string logFilePath = ServiceLoggingConfigHelper.ConvertToUnc(rse.Cdm.VM.VMMachineName, rse.Msci.LogFileFullName);
+                        Logger.Info(System.Reflection.MethodBase.GetCurrentMethod().Name, string.Format("Create Folder {0}", Path.GetDirectoryName(logFilePath)));
+                        Directory.CreateDirectory(Path.GetDirectoryName(logFilePath));
                     }
 
                     if (OverwriteLogFile == null)
@@ -649,8 +649,8 @@ namespace Scout
                         settings.Add("LogFileName", rse.Msci.LogFileFullName);
 
                         // Create the log file folder in case it didn't exist.
-                        string logFolderPath = ServiceLoggingConfigHelper.ConvertToUnc(rse.Cdm.VM.VMMachineName, rse.Msci.LogFileFullName);
-                        Directory.CreateDirectory(Path.GetDirectoryName(logFolderPath));
+                        string logFilePath = ServiceLoggingConfigHelper.ConvertToUnc(rse.Cdm.VM.VMMachineName, rse.Msci.LogFileFullName);
+                        Directory.CreateDirectory(Path.GetDirectoryName(logFilePath));
                     }
 
                     if (LogToFileLevel == null)
@@ -794,8 +794,8 @@ namespace Scout
                             // Walks fixed child positions inside the sibling Dependent element to
                             // reach its Name selector. This relies on the exact node layout of the
                             // response, whitespace nodes included.
-                            XmlNode yy = xmlNode.NextSibling.ChildNodes[1].ChildNodes[1].ChildNodes[0];
-                            ss.Add(yy.InnerText);
+                            XmlNode dependentNameSelector = xmlNode.NextSibling.ChildNodes[1].ChildNodes[1].ChildNodes[0];
+                            ss.Add(dependentNameSelector.InnerText);
                         }
                     }
                 }

@@ -289,10 +289,10 @@ namespace Scout
             Logger.Info(MethodBase.GetCurrentMethod().Name, "Enter");
             if (VisualTreeHelper.GetChildrenCount(this) > 0)
             {
-                var border = VisualTreeHelper.GetChild(VisualTreeHelper.GetChild(VisualTreeHelper.GetChild(VisualTreeHelper.GetChild(this, 0), 0), 0), 0) as Panel;
-                if (border != null)
+                var panel = VisualTreeHelper.GetChild(VisualTreeHelper.GetChild(VisualTreeHelper.GetChild(VisualTreeHelper.GetChild(this, 0), 0), 0), 0) as Panel;
+                if (panel != null)
                 {
-                    border.Background = StaticTouch.GlobalMethods.GetBackgroundBrush("VerticalGradient") as LinearGradientBrush;
+                    panel.Background = StaticTouch.GlobalMethods.GetBackgroundBrush("VerticalGradient") as LinearGradientBrush;
                 }
             }
             base.OnContentRendered(e);
@@ -483,8 +483,8 @@ namespace Scout
             }
 
             Point x = myitem.TranslatePoint(new Point(0, 0), this);
-            CheckBox y = VisualTreeHelpers.FindChild<CheckBox> (myitem);
-            this.MinWidth = x.X + myitem.ActualWidth + tmp.ActualWidth + (y.Margin.Left * 2 / 3);
+            CheckBox checkbox = VisualTreeHelpers.FindChild<CheckBox> (myitem);
+            this.MinWidth = x.X + myitem.ActualWidth + tmp.ActualWidth + (checkbox.Margin.Left * 2 / 3);
             this.Width = this.MinWidth;
         }
     } // class

@@ -95,11 +95,11 @@ namespace Scout
         {
             if (e.Url != null)
             {
-                string faInList = e.Url.ToString();
+                string url = e.Url.ToString();
                 // This catches both http and https links. They are cancelled here and opened in
                 // the default browser instead, while non-HTTP navigation, such as the content set
                 // through DocumentText, goes ahead inside the control.
-                if (faInList.StartsWith("HTTP", StringComparison.OrdinalIgnoreCase))
+                if (url.StartsWith("HTTP", StringComparison.OrdinalIgnoreCase))
                 {
                     e.Cancel = true;
 

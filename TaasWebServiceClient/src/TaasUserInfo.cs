@@ -70,9 +70,9 @@ namespace TaasWebServiceClient
             }
         }
 
-        public int CreateKey(string format, out string msg)
+        public int CreateKey(string name, out string msg)
         {
-            return SendWebRequest(this.TaasSiteAddress + "upload/key/new/?name=" + format, out msg);
+            return SendWebRequest(this.TaasSiteAddress + "upload/key/new/?name=" + name, out msg);
         }
 
         public void GetWorkspaceUsage(out string res)
