@@ -382,7 +382,7 @@ namespace Scout
                                             xnl = rootElem.GetElementsByTagName("S");
                                             foreach (XmlNode xn in xnl)
                                             {
-                                                if (xn.Attributes["N"].Value.ToString() == "Name")
+                                                if (xn.Attributes["N"].Value == "Name")
                                                 {                                                    
                                                     // An XD4 controller name such as "DOM\HOST$" loses
                                                     // the trailing $ and the domain prefix, leaving
@@ -414,7 +414,7 @@ namespace Scout
                                             xnl = rootElem.GetElementsByTagName("S");
                                             foreach (XmlNode xn in xnl)
                                             {
-                                                if (xn.Attributes["N"].Value.ToString() == "Name")
+                                                if (xn.Attributes["N"].Value == "Name")
                                                 {
                                                     String stripped = xn.InnerText.TrimEnd('$');
                                                     String[] array = stripped.Split('\\');
@@ -455,7 +455,7 @@ namespace Scout
                                                 Logger.Info(System.Reflection.MethodBase.GetCurrentMethod().Name, xn.Attributes["N"].Value);
                                                 // Only DNSName entries start a machine. The sibling
                                                 // that follows is the controller version.
-                                                if (xn.Attributes["N"].Value.ToString() == "DNSName")
+                                                if (xn.Attributes["N"].Value == "DNSName")
                                                 {
                                                     String dnsname = xn.InnerText;
                                                     String version = xn.NextSibling.InnerText;
@@ -470,7 +470,7 @@ namespace Scout
                                             string osVer = string.Empty;
                                             foreach (XmlNode xn in xnl)
                                             {
-                                                if (xn.Attributes["N"].Value.ToString() == "DNSName")
+                                                if (xn.Attributes["N"].Value == "DNSName")
                                                 {
                                                     String dnsname = xn.InnerText;
                                                     if (String.IsNullOrEmpty(dnsname))
@@ -607,7 +607,7 @@ namespace Scout
                                             foreach (XmlNode xn in xnl)
                                             {
                                                 Logger.Info(System.Reflection.MethodBase.GetCurrentMethod().Name, xn.Attributes["N"].Value);
-                                                if (xn.Attributes["N"].Value.ToString() == "ServerName")
+                                                if (xn.Attributes["N"].Value == "ServerName")
                                                 {
                                                     String dnsname = xn.InnerText;
                                                     Logger.Info(System.Reflection.MethodBase.GetCurrentMethod().Name, "GetVMs: XAServer dnsName " + dnsname);
@@ -672,7 +672,7 @@ namespace Scout
                     {
                         // This is a substring match on the RunType attribute, so a value such as
                         // "XD5,XD7" matches both run types.
-                        if (xa.Value.ToString().Contains( StaticTouch.Runtype.ToString()))
+                        if (xa.Value.Contains( StaticTouch.Runtype.ToString()))
                         {
                             CXDataFInfo cfi = new CXDataFInfo(node.CreateNavigator(), this, null, this.BKWorker);
                             Nodes.Add(cfi);

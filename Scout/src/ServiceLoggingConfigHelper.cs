@@ -1009,7 +1009,7 @@ namespace Scout
                     string OverwriteLogFileValue = OverwriteLogFile.Value;
 
                     // Only the exact string "1" counts. Values such as "true" or " 1" read as off.
-                    isLogEnabled = (LogToCDFvalue.ToString() == "1" && OverwriteLogFileValue.ToString() == "1");
+                    isLogEnabled = (LogToCDFvalue == "1" && OverwriteLogFileValue == "1");
                 }
             }
             catch (ConfigurationErrorsException ex)
@@ -1052,7 +1052,7 @@ namespace Scout
                     string sModulesToLogValue = ModulesToLogELEMENT.Value;
 
                     // Logtofilelevel should be greater than 1.
-                    isLogEnabled = (sLogToCDFvalue.ToString() == "1" && 
+                    isLogEnabled = (sLogToCDFvalue == "1" && 
                         string.Compare(sLogToFileLevelValue, "1", StringComparison.Ordinal) > 0);
                 }
             }

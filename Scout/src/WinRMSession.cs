@@ -447,8 +447,7 @@ namespace Scout
 
                 
             }
-            Logger.Info(MethodBase.GetCurrentMethod().Name, String.Format(CultureInfo.InvariantCulture, 
-                "Exit"));
+            Logger.Info(MethodBase.GetCurrentMethod().Name, "Exit");
             return retList;
         }
     }

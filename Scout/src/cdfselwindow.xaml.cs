@@ -80,7 +80,7 @@ namespace Scout
         {
             XmlNode rootnode = cdm == null ? null : ((XmlDocument)cdm.CdfTraceModules.UnderlyingObject).DocumentElement;
 
-            Boolean isdefault = rootnode == null || ((string)rootnode.Attributes["Selection"].Value).ToUpper(CultureInfo.InvariantCulture) == "DEFAULT";
+            Boolean isdefault = rootnode == null || rootnode.Attributes["Selection"].Value.ToUpper(CultureInfo.InvariantCulture) == "DEFAULT";
             CategoryList = new ObservableCollection<CdfCategory>();
             foreach (KeyValuePair<string, List<string>> kvpa in dictcat2mod)
             {
@@ -95,10 +95,10 @@ namespace Scout
                 {
                     try
                     {
-                        cnode = (XmlNode)rootnode.SelectSingleNode(string.Format(CultureInfo.InvariantCulture, "Categories/Category[@Name='{0}']", cda.CategoryName));
+                        cnode = rootnode.SelectSingleNode(string.Format(CultureInfo.InvariantCulture, "Categories/Category[@Name='{0}']", cda.CategoryName));
                         // Compared in upper case, so both the "True" written by bool.ToString() and
                         // "true" read as checked.
-                        cda.IsSelected = cnode != null && ((string)cnode.Attributes["IsSelected"].Value).ToUpper(CultureInfo.InvariantCulture) == "TRUE";
+                        cda.IsSelected = cnode != null && cnode.Attributes["IsSelected"].Value.ToUpper(CultureInfo.InvariantCulture) == "TRUE";
                     }
                     catch (XPathException ex)
                     {
@@ -137,7 +137,7 @@ namespace Scout
                     {
                         foreach (XmlElement child1 in child.ChildNodes)
                         {
-                            string catname = (string)child1.Attributes["Name"].Value;
+                            string catname = child1.Attributes["Name"].Value;
                             List<string> modlist = new List<string>();
                             foreach (XmlElement child2 in child1.ChildNodes)
                             {
@@ -154,7 +154,7 @@ namespace Scout
                         int tmpCount = 0;
                         foreach (XmlElement child1 in child.ChildNodes)
                         {
-                            String modname = (string)child1.Attributes["Name"].Value;
+                            String modname = child1.Attributes["Name"].Value;
                             List<string> catlist = new List<string>();
                             // Every module belongs to "All Modules". Any module whose name
                             // contains "IMA" in any case also belongs to "All IMA". These come
@@ -245,8 +245,8 @@ namespace Scout
                 foreach (XmlNode node in nodelist.ChildNodes)
                 {
                     string myname = node.Attributes["Name"].Value;
-                    bool isselected = ((string)node.Attributes["IsSelected"].Value).ToUpper(CultureInfo.InvariantCulture) == "TRUE";
-                    Guid guid = new Guid(((string)node.Attributes["GUID"].Value).ToString(CultureInfo.InvariantCulture));
+                    bool isselected = node.Attributes["IsSelected"].Value.ToUpper(CultureInfo.InvariantCulture) == "TRUE";
+                    Guid guid = new Guid(node.Attributes["GUID"].Value.ToString(CultureInfo.InvariantCulture));
 
                     ModuleList.Add(new CdfModule(isselected, myname, guid));
                 }
