@@ -207,7 +207,7 @@ namespace Scout
             // The path is quoted for the shell in case it contains spaces.
             string   sParam		=	String.Format(CultureInfo.InvariantCulture, @"{0}{1}{2}", "\"", sFileInfo, "\"");
             string script = "Get-XAZone|Get-XAServer|Select ServerName, ZoneNAMe";
-            string xmlResult = StaticTouch.GlobalMethods.RunScriptAsync(String.Format(CultureInfo.InvariantCulture, @"{0} | {1}", script, "export-clixml " + sParam));
+            StaticTouch.GlobalMethods.RunScriptAsync(String.Format(CultureInfo.InvariantCulture, @"{0} | {1}", script, "export-clixml " + sParam));
 
             try
             {
@@ -485,8 +485,7 @@ namespace Scout
                                                         // Changing the order or adding a column in the
                                                         // desktop script shifts every value read here.
                                                         XmlNode xs3 = xn.NextSibling;
-                                                        string osVersion = xs3.InnerText;
-                                                        osVer = osVersion;
+                                                        osVer = xs3.InnerText;
                                                         if (!String.IsNullOrEmpty(osVer))
                                                         {
                                                             // Only the last space-separated word of OSVersion is
@@ -740,8 +739,7 @@ namespace Scout
 					        GetVMs(StaticTouch.Runtype, cxvmList, strGetVMs, VirtualMachineType.Vda);
                             foreach (var cxvm in cxvmList)
                             {
-                                ObrotroVirtualMachine smt = cxvm;
-                                Logger.Info("****************** vm = ", smt.VMMachineName);
+                                Logger.Info("****************** vm = ", cxvm.VMMachineName);
                             }
                         break;
                         case RunType.XD4:
@@ -762,8 +760,7 @@ namespace Scout
                                 GetVMs(StaticTouch.Runtype, cxvmList, strGetVMs, VirtualMachineType.Vda);
                                 foreach (var cxvm in cxvmList)
                                 {
-                                    ObrotroVirtualMachine smt = cxvm;
-                                    Logger.Info("****************** vm = ", smt.VMMachineName);
+                                    Logger.Info("****************** vm = ", cxvm.VMMachineName);
                                 }
                             break;
                     }

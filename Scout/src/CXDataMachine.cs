@@ -365,8 +365,7 @@ namespace Scout
         /// <returns></returns>
         public bool GetCdfProviderStatus()
         {
-            var rv = ServerStatus[(int)ServerCheckItem.CdfProvider];
-            return rv;
+            return ServerStatus[(int)ServerCheckItem.CdfProvider];
         }
 
         /// <summary>
@@ -375,8 +374,7 @@ namespace Scout
         /// <returns></returns>
         public bool GetWinRMStatus()
         {
-            var rv = ServerStatus[(int)ServerCheckItem.WinrmCheck];
-            return rv;
+            return ServerStatus[(int)ServerCheckItem.WinrmCheck];
         }
 
         /// <summary>

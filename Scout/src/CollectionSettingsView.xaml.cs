@@ -298,8 +298,7 @@ namespace Scout
             browseFolderDialog.RootFolder = System.Environment.SpecialFolder.MyComputer;
 
             // showdialog return OK is 1
-            System.Windows.Forms.DialogResult showResult = browseFolderDialog.ShowDialog();
-            if (showResult == System.Windows.Forms.DialogResult.OK)
+            if (browseFolderDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
                 Button button = (Button)sender;
                 if (button == this.btnBrowse)

@@ -157,8 +157,7 @@ namespace Scout
             }
             ofd.Filter = Properties.Resources.ZipFileFilter;
             ofd.DefaultExt = ".zip";
-            bool? fileType = ofd.ShowDialog();
-            if (fileType == true)
+            if (ofd.ShowDialog() == true)
             {
                 string fileToBeLoaded = ofd.FileName;
                 string fileName = Path.GetFileNameWithoutExtension(fileToBeLoaded);

@@ -73,8 +73,7 @@ namespace Scout
             Thread t = new Thread(this.ThreadProc);
             t.SetApartmentState(System.Threading.ApartmentState.STA);
 
-            object[] arr = new object[] { collectMerlinData, noUpload };
-            t.Start(arr);
+            t.Start(new object[] { collectMerlinData, noUpload });
             t.Join();
 
             Logger.Info("LibCollect 2", "UploadedFile = " + uploadedFile);

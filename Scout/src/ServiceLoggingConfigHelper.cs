@@ -80,8 +80,7 @@ namespace Scout
                 // The ICA entry's log path is a folder, not a file.
                 // ChangePortIcaServiceLoggingSetting never uses it and writes an XML file next to
                 // the service executable instead.
-                MachineServiceInfo msci = new MachineServiceInfo(Resources.WinRMSvcLogUI_IcaService, "PorticaService", Resources.WinRMSvcLogUI_PicaService, @"c:\Documents and Settings\LocalService\Local Settings\Temp");
-                msciList.Add(msci);
+                msciList.Add(new MachineServiceInfo(Resources.WinRMSvcLogUI_IcaService, "PorticaService", Resources.WinRMSvcLogUI_PicaService, @"c:\Documents and Settings\LocalService\Local Settings\Temp"));
             }
             else if (cdm.VM.VMType == VirtualMachineType.ServerVda)
             {
@@ -354,10 +353,9 @@ namespace Scout
                 if (isEnable)
                 {
                     // from Remote to enable winrm
-                    bool tt = RemoteWinRMEnable(rse);
                     // If the copied helper could not get WinRM to answer, the fallback only starts
                     // the WinRM service remotely through the service control manager.
-                    if (!tt)
+                    if (!RemoteWinRMEnable(rse))
                     {
                         cmd = @"c:\windows\system32\sc.exe";
                         args = string.Format(

@@ -411,8 +411,7 @@ namespace Scout
 
         private Hashtable Machine2CodePage(string logPackagePath)
         {
-            DirectoryInfo dirLogPath = new DirectoryInfo(logPackagePath);
-            DirectoryInfo[] machLogs = dirLogPath.GetDirectories();
+            DirectoryInfo[] machLogs = new DirectoryInfo(logPackagePath).GetDirectories();
             string machineLogsDirPath = null;
             // Only a package with exactly one top-level folder is read; zero or several folders
             // give null, and the indexer then returns 0.
@@ -429,10 +428,9 @@ namespace Scout
             string manifestXmlPath = Path.Combine(logPackagePath, "Manifest.xml");
             // Throws if Manifest.xml is missing or malformed; nothing here catches it.
             manifest.Load(manifestXmlPath);
-            XmlNode rootNode = manifest.DocumentElement.SelectSingleNode("ScoutServer");
 
             // Throws NullReferenceException if the manifest has no ScoutServer element.
-            string scoutServer = rootNode.InnerText; // mostly the host name which Scout is loaded with.
+            string scoutServer = manifest.DocumentElement.SelectSingleNode("ScoutServer").InnerText; // mostly the host name which Scout is loaded with.
             XmlNodeList compNodes = manifest.DocumentElement.SelectNodes("Computer");
 
             // get the machine name of vdas and their code pages.

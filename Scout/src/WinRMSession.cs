@@ -71,8 +71,7 @@ namespace Scout
             try
             {
                 // filter and dialect are not used. Only the resource URI is sent.
-                string result = ManSession.Get(cls, 0);
-                return result;
+                return ManSession.Get(cls, 0);
             }
             catch (UnauthorizedAccessException e)
             {

@@ -141,8 +141,7 @@ namespace Scout
                             List<string> modlist = new List<string>();
                             foreach (XmlElement child2 in child1.ChildNodes)
                             {
-                                string s = child2.InnerText;
-                                modlist.Add(s);
+                                modlist.Add(child2.InnerText);
                             }
                             dictcat2mod.Add(catname, modlist);
                         }
@@ -431,9 +430,7 @@ namespace Scout
         private void Cat_CheckBox_Click(object sender, RoutedEventArgs e)
         {
             CheckBox checkbox =  (CheckBox) sender;
-            var y = (TextBlock)(checkbox.Content);
-
-            string cat_name = y.Text;
+            string cat_name = ((TextBlock)checkbox.Content).Text;
 
             //dictcat2mod is a dictionary, with key equals to cat_name
             //each value item contains a list of modname
@@ -469,7 +466,6 @@ namespace Scout
             UIElement parent = (UIElement)VisualTreeHelper.GetParent(myitem);
             int total = VisualTreeHelper.GetChildrenCount(parent);
             double size = myitem.ActualWidth;
-            double checkboxsize = myitem.ActualWidth;
             ListBoxItem tmp = null;
             // Stops at the first item of a different width; if every width is equal, tmp ends as
             // the last item.

@@ -388,8 +388,7 @@ namespace TaasWebServiceClient
                 double tSpeed = 0;
                 foreach (var element in speed)
                 {
-                    var tempSpeed = element;
-                    tSpeed += tempSpeed;
+                    tSpeed += element;
                 }
                 // Averages all 100 slots. Slots not yet filled are still 0 and lower the result.
                 return (string.Empty + (int)(tSpeed / MAXSPEEDSAMPLES + .5) + " KB/s");
